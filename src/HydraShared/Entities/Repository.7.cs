@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using HydraShared.Classes;
+using HydraShared.Tools;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+
+namespace HydraShared.Entities
+{
+	//This class contains only query methods - no CRUD operations - they are in the Operations class
+	//During any operation, we MAY visit the db
+	//Only approved private fields will be visible to the GUI - see the JSON serialization for patterns
+	public static partial class Repository
+	{
+		/// <summary>
+		/// Returns an empty list, never null, when no pool matches.
+		/// </summary>
+		public static async Task<List<HostPoolOverview>> GetAllAsHostPoolOverviewsAsync()
+		{
+			var scenes = new List<HostPoolOverview>();
+			await using var ctx = new RepositoryContext();
+			await ctx.InitializeAsync(Repository._connectionString, _logger, false);
+			// Pools count as current only if changed within twice
+			// Config.ShowOnlyUpdatedInTheLastSeconds; with 300 that is the last 600 seconds. Pools
+			// of disabled scenes or with Exist false are left out.
+			var t = await ctx.Scenes.Where(scene => scene.Enabled)
+				.Join(ctx.HostPools, scene => scene.Id, hostPool => hostPool.Scene, (scene, hostPool) => new {
+					scene,
+					hostPool
+				})
+				.Where(h=>h.hostPool.Exist && h.hostPool.ChangedUtc.AddSeconds(Config.ShowOnlyUpdatedInTheLastSeconds*2)>DateTime.UtcNow)
+				.Select(h=>new{h.scene,h.hostPool}).ToListAsync();
+
+			if (t.Any())
+			{
+				foreach (var x in t)
+				{
+
+					var scenePop = new HostPoolOverview
+					{
+						Id = x.hostPool.Id,
+						Scene = x.hostPool.Scene,
+						ResourceId = x.hostPool.ResourceId,
+						ChangedUtc = x.hostPool.ChangedUtc,
+						HostPoolHistoryAndStatistic = JsonConvert.DeserializeObject<HostPoolHistoryList>(
+							x.hostPool.LastStatistic ?? "{}"),
+						SubscriptionId = Az.GetSubscriptionFromId(x.hostPool.ResourceId),
+						ResourceGroupName = Az.GetResourceGroupFromId(x.hostPool.ResourceId),
+						V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(x.hostPool.Resource ?? "{}"),
+						SceneDisplayName = x.scene.DisplayName
+					};
+					// Registration details are cleared before the overview leaves this class so
+					// they never reach the GUI.
+					if(scenePop?.V2HostPool?.Properties?.RegistrationInfo!=null) scenePop.V2HostPool.Properties.RegistrationInfo = null;
+
+					scenes.Add(scenePop);
+
+
+
+				}
+			}
+
+			return scenes;
+		}
+
+		/// <summary>
+		/// Returns a blank HostPoolOverview, not null, when the id is unknown, its scene is
+		/// disabled or the pool is outside the update window, so callers must check Id.
+		/// </summary>
+		public static async Task<HostPoolOverview> GetSceneAsync(Guid id)
+		{
+			var result = new HostPoolOverview();
+			await using var ctx = new RepositoryContext();
+			await ctx.InitializeAsync(Repository._connectionString, _logger, false);
+			var t = await ctx.Scenes.Where(scene => scene.Enabled)
+				.Join(ctx.HostPools, scene => scene.Id, hostPool => hostPool.Scene, (scene, hostPool) => new {
+					scene,
+					hostPool
+				})
+				.Where(h => h.hostPool.Id == id && h.hostPool.Exist)
+				.Where(h=>h.hostPool.ChangedUtc.AddSeconds(Config.ShowOnlyUpdatedInTheLastSeconds*2)>DateTime.UtcNow)
+				.Select(h => new { h.scene, h.hostPool }).FirstOrDefaultAsync();
+
+			if (t != null)
+			{
+				var scenePop = new HostPoolOverview
+				{
+					Id = t.hostPool.Id,
+					Scene = t.hostPool.Scene,
+					ResourceId = t.hostPool.ResourceId,
+					Configuration = JsonConvert.DeserializeObject<HostPoolConfiguration>(
+						t.hostPool.Configuration ?? "{}"),
+					ChangedUtc = t.hostPool.ChangedUtc,
+					HostPoolHistoryAndStatistic = JsonConvert.DeserializeObject<HostPoolHistoryList>(
+						t.hostPool.LastStatistic ?? "{}"),
+					SubscriptionId = Az.GetSubscriptionFromId(t.hostPool.ResourceId),
+					ResourceGroupName = Az.GetResourceGroupFromId(t.hostPool.ResourceId),
+					V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(t.hostPool.Resource ?? "{}"),
+					SceneDisplayName = t.scene.DisplayName
+				};
+				// Same rule as the list query: registration details must not leave this class.
+				if(scenePop?.V2HostPool?.Properties?.RegistrationInfo!=null) scenePop.V2HostPool.Properties.RegistrationInfo = null;
+
+				result = scenePop;
+			}
+
+			return result;
+		}
+
+		public static async Task<List<ScriptCollection>?> GetScriptCollectionNoScripts()
+		{
+			//no encryption needed - no passwords here
+
+			try
+			{
+				await using var ctx = new RepositoryContext();
+				await ctx.InitializeAsync(Repository._connectionString, _logger, false);
+
+				//queryable contains all the information you need - not neccessarily only the one column needed
+				var scripts = ctx.ScriptCollections;
+				// Script bodies are never selected, so the returned collections carry only id,
+				// scene, internal flag, description and name. Internal collections sort first,
+				// then by name.
+				var p = await scripts.AsNoTracking()
+					.Select(p => new
+					{
+						p.Id, p.Scene, p.Internal, p.Description
+						, p.Name
+					})
+					.OrderByDescending(n => n.Internal)
+					.ThenBy(n=>n.Name)
+					.ToListAsync();
+
+				//No need to catch output if there is nothing from the query - will default to null
+				return JsonConvert.DeserializeObject<List<ScriptCollection>>(JsonConvert.SerializeObject(p));
+			}
+			catch (Exception err)
+			{
+				_logger.LogWarning(err, "Query was not successful and ended with an error {noDBLog}", "");
+				// Null here means the query failed, while an empty list means no collections
+				// exist.
+				return null;
+			}
+		}
+	}
+}

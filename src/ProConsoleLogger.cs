@@ -1,0 +1,308 @@
+using HydraShared;
+using Microsoft.Extensions.Logging;
+using Azure.Monitor.Ingestion;
+using Azure.Core;
+using Azure.Identity;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.IO;
+using System.Collections.Concurrent;
+using System.Threading;
+
+/// <summary>
+/// Settings shared by every logger that a provider creates.
+/// </summary>
+public class ProConsoleLoggerConfiguration
+{
+    public int EventId { get; set; }
+    public string FilePath { get; set; }
+    public ConsoleColor Color { get; set; } = ConsoleColor.Green;
+    public bool LogToFile { get; set; } = true;
+    public string FileName { get; set; } = "ApplicationLogger.exe";
+    public bool LogToLogAnalytics { get; set; } = true;
+    public string Source { get; set; } = "";
+    /// <summary>
+    /// Size limit in bytes (about 20 MB) at which the log file is rotated to ".old".
+    /// </summary>
+    public int MaxFileSize = 20000000;
+    public ProConsoleLoggerConfiguration()
+    {
+        var ass = System.Reflection.Assembly.GetEntryAssembly()?.ManifestModule;
+        if (ass != null)
+        {
+            FileName = ass.Name;
+        }
+        // Assumes a four-character extension: "Worker.exe" becomes "Worker.log", and "App.dll"
+        // becomes "App.log". A name shorter than four characters would throw here.
+        FileName = FileName[..^4] + ".log";  // removes ".exe" as a filename and replaces it with log
+
+        try
+        {
+            try
+            {
+                // On App Service, logs go under %home%\LogFiles. If that fails, the current
+                // directory is used, and the temp path is the last resort.
+                FilePath = HydraShared.Config.UseAppServiceLogFilePath ? Environment.GetEnvironmentVariable("home") + "\\LogFiles" : Environment.CurrentDirectory;
+                Directory.CreateDirectory(FilePath);
+
+            }
+            catch (Exception)
+            {
+                FilePath = Environment.CurrentDirectory;
+            }
+        }
+        catch
+        {
+            FilePath = Path.GetTempPath();
+        }
+
+
+    }
+}
+
+
+public class ProConsoleLogger : ILogger
+{
+    private readonly string _name;
+    private readonly ProConsoleLoggerConfiguration _config;
+
+    /// <summary>
+    /// Static, so every logger in the process shares one lock, one queue and one upload loop. This
+    /// serialises console colour changes and file writes.
+    /// </summary>
+    static readonly ReaderWriterLockSlim LockSlim = new();
+    static ConcurrentQueue<HydraShared.Entities.Log> _logQueueDb = new ();
+    static ConcurrentQueue<HydraShared.Entities.Log> _logQueueLa = new();
+
+    static Task _logDataUpload = null;
+
+    public ProConsoleLogger(string name, ProConsoleLoggerConfiguration config)
+    {
+        _name = name;
+        _config = config;
+    }
+
+    public IDisposable BeginScope<TState>(TState state)
+    {
+        return null;
+    }
+
+    public bool IsEnabled(LogLevel logLevel)
+    {
+        return true;
+    }
+
+
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+    {
+        if (!IsEnabled(logLevel))
+        {
+            return;
+        }
+
+        Dictionary<string, object> values = null;
+        try
+        {
+            // Structured state becomes a dictionary. Non-structured state leaves values null,
+            // which skips the central upload entirely.
+            values = (state as IEnumerable<KeyValuePair<string, object>>)?.ToDictionary(i => i.Key, i => i.Value);
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("LOGGING FUNCTION FAILED: " + e.Message + "\n" + e.StackTrace);
+        }
+
+        DateTime UtcNow = DateTime.UtcNow;
+
+        // The "noDBLog" key lets the upload loop log its own failures without re-queuing them.
+        if (_config.LogToLogAnalytics && values != null && !values.ContainsKey("noDBLog"))
+        {
+            var logMessage = formatter.Invoke(state, null);
+            if (values.ContainsKey("CallerMethod"))
+            {
+                logMessage = logMessage.Replace("[" + values["CallerMethod"].ToString() + "] ", "").Trim();
+            }
+            string sdnn = "";
+            // Lines that start with "[" are dropped from the uploaded message only; the console
+            // and file output keep them.
+            foreach (string ln in logMessage.Split('\n'))
+            {
+                if (!ln.StartsWith("["))
+                {
+                    sdnn = sdnn + ln + "\n";
+                }
+            }
+
+            logMessage = sdnn.TrimEnd('\n');
+
+            // These casts throw if a value's type differs from the one expected (Guid for the ids,
+            // string for CallerMethod).
+            HydraShared.Entities.Log log = new HydraShared.Entities.Log()
+            {
+                DateTimeUtc = UtcNow,
+                CorrelationParentId = values.ContainsKey("CorrelationParentId") ? ((Guid)values["CorrelationParentId"]) : Guid.Empty,
+                CorrelationId = values.ContainsKey("CorrelationId") ? ((Guid)values["CorrelationId"]) : Guid.Empty,
+                Scene = values.ContainsKey("Scene") ? ((Guid)values["Scene"]) : Guid.Empty,
+                CallerMethod = values.ContainsKey("CallerMethod") ? ((string)values["CallerMethod"]) : "",
+                LogLevel = logLevel.ToString(),
+                Message = logMessage,
+                Source = this._config.Source,
+                Exception = exception != null ? exception.Message + "\n" + exception.StackTrace : ""
+            };
+
+            // Restarts the upload loop if it has never started or has faulted.
+            if (_logDataUpload == null || _logDataUpload.Status == TaskStatus.Faulted)
+            {
+                _logDataUpload = Task.Factory.StartNew(() => LogsStoreAsync(this));
+
+            }
+
+            // Trace entries are never uploaded.
+            if (logLevel > LogLevel.Trace)
+            {
+                _logQueueLa.Enqueue(log);
+            }
+
+        }
+
+        string callerMethod = "";
+
+        string mess = "Message is miss-formatted";
+        try
+        {
+            // The console and file text includes the exception, unlike the uploaded message, which
+            // passes null.
+            mess = formatter.Invoke(state, exception);
+        }
+        catch { }
+        if (!string.IsNullOrEmpty(exception?.InnerException?.Message))
+        {
+            mess = mess + "\nInner exception message: " + exception.InnerException.Message;
+        }
+
+
+        if (values != null && values.ContainsKey("CallerMethod"))
+        {
+            callerMethod = values["CallerMethod"].ToString();
+            mess = mess.Replace("[" + callerMethod + "] ", "");
+        }
+
+        LockSlim.EnterWriteLock();
+        try
+        {
+            string msg = UtcNow.ToString("yyyy.MM.dd-HH:mm:ss:fff").PadRight(24);
+            msg = msg + $"{logLevel.ToString().PadRight(11)} - {callerMethod,-33} - {mess}";
+            if (exception != null)
+            {
+                msg = msg + " - Exception: " + exception.Message + "\n" + exception.StackTrace;
+            }
+            // Continuation lines are indented to 74 spaces so they line up under the message
+            // column.
+            msg = msg.Replace("\n", "\n".PadRight(75));
+
+            // The previous colour is restored after writing so other console output keeps its
+            // colour.
+            ConsoleColor cons = Console.ForegroundColor;
+            switch (logLevel)
+            {
+                case LogLevel.None:
+                    Console.ForegroundColor = ConsoleColor.DarkGray;
+                    break;
+                case LogLevel.Critical:
+                    Console.ForegroundColor = ConsoleColor.DarkMagenta;
+                    break;
+                case LogLevel.Error:
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    break;
+                case LogLevel.Warning:
+                    Console.ForegroundColor = ConsoleColor.Yellow;
+                    break;
+                case LogLevel.Information:
+                    Console.ForegroundColor = ConsoleColor.White;
+                    break;
+                case LogLevel.Debug:
+                    Console.ForegroundColor = ConsoleColor.DarkGray;;
+                    break;
+                case LogLevel.Trace:
+                    Console.ForegroundColor = ConsoleColor.DarkYellow;
+                    break;
+                default:
+                    Console.ForegroundColor = ConsoleColor.Yellow;
+                    break;
+            }
+            Console.WriteLine(msg);
+            Console.ForegroundColor = cons;
+
+
+            if (_config.LogToFile)
+            {
+                try
+                {
+                    FileInfo fl = new FileInfo(_config.FilePath + "\\" + _config.FileName);
+                    // Rotation keeps one generation: the current file is moved to ".old",
+                    // replacing any earlier one. If the file does not exist yet, the size check
+                    // throws and the catch skips rotation.
+                    if (fl.Length > _config.MaxFileSize)
+                    {
+                        if (File.Exists(_config.FilePath + "\\" + _config.FileName + ".old"))
+                        {
+                            File.Delete(_config.FilePath + "\\" + _config.FileName + ".old");
+                        }
+                        File.Move(_config.FilePath + "\\" + _config.FileName, _config.FilePath + "\\" + _config.FileName + ".old");
+                    }
+                }
+                catch { }
+
+                using (StreamWriter writer = new StreamWriter(_config.FilePath + "\\" + _config.FileName, append: true))
+                {
+                    string firstChar = "";
+                    foreach (string s in msg.Split(new char[] { '\n' }))
+                    {
+                        writer.WriteLine(firstChar + s);
+                        firstChar = "".PadRight(0);
+                    }
+                }
+            }
+            return;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("ERROR WHILE WRITING THE LOG: " + e.Message + " " + e.StackTrace);
+        }
+        finally
+        {
+            LockSlim.ExitWriteLock();
+        }
+    }
+    /// <summary>
+    /// Drains the whole queue every 3 seconds and posts it as one JSON batch. The task is not
+    /// awaited, so a failed post does not reach this catch block.
+    /// </summary>
+    static async void LogsStoreAsync(ILogger _logger)
+    {
+        while (true)
+        {
+            if (_logQueueLa.Count > 0)
+            {
+                try
+                {
+                    List<HydraShared.Entities.Log> poppedLogs = new();
+                    while (_logQueueLa.TryDequeue(out var logEntry))
+                    {
+                        poppedLogs.Add(logEntry);
+                    }
+                    HydraShared.LogAnalyticsData.Engine?.PostDataAsync("Logs", Newtonsoft.Json.JsonConvert.SerializeObject(poppedLogs), nameof(HydraShared.Entities.Log.DateTimeUtc));
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "A problem occurs while writing a log entry to Log Analytics {noDBLog}", "");
+                }
+            }
+            await Task.Delay(3000);
+        }
+    }
+
+}
