@@ -1,7 +1,6 @@
 using Azure.Core;
 using Azure.Core.Pipeline;
 using Azure.Identity;
-using Azure.Monitor.Ingestion;
 using Azure.ResourceManager;
 using Azure.ResourceManager.AppService;
 using Azure.ResourceManager.Resources;
@@ -187,7 +186,7 @@ public static class Hydra
 
             // The Key Vault URI comes from the process environment, not from _config, and is
             // passed as null when unset.
-            var LogEngine = new LogAnalyticsEngineModern(_logAnalyticsDcrResourceId, _logAnalyticsDcrResourceId, null,  null, string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("config:KeyVaultUri")) ? null : new Uri(System.Environment.GetEnvironmentVariable("config:KeyVaultUri")));
+            var LogEngine = new LogAnalyticsEngineModern(_logAnalyticsDcrResourceId, _logAnalyticsLaResourceId, null,  null, string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("config:KeyVaultUri")) ? null : new Uri(System.Environment.GetEnvironmentVariable("config:KeyVaultUri")));
             LogEngine.SetLogNamePrefix("Hydra");
             // Classic workspace id and key are registered as the fallback before classic mode is
             // switched on, so both paths are configured when the engine is published.
@@ -198,7 +197,7 @@ public static class Hydra
 
             // Any exception from the repository setup falls through to the outer catch and ends
             // the application.
-            var res = await Repository.InitializeAsync(_logger, _config);
+            await Repository.InitializeAsync(_logger, _config);
 
             // Folder creation is best effort: a failure is logged as a warning and does not stop
             // start-up. The first failing folder skips the rest.

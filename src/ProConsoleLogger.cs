@@ -1,6 +1,5 @@
 using HydraShared;
 using Microsoft.Extensions.Logging;
-using Azure.Monitor.Ingestion;
 using Azure.Core;
 using Azure.Identity;
 using System;

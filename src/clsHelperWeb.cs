@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-using HydraAgent;
 using System.Threading;
 using System.Data.SqlClient;
 using System.Data.SQLite;

@@ -675,7 +675,7 @@ public static class AuthenticationEngine
                         Transport = new Azure.Core.Pipeline.HttpClientTransport(httpClient) };
                     // Pins the API version for this one resource type. Other types use the SDK
                     // defaults.
-                    options.SetApiVersion(new ResourceType("Microsoft.AzureStackHCI/galleryImages"), "2023-09-01-preview");
+                    options.SetApiVersion(new Azure.Core.ResourceType("Microsoft.AzureStackHCI/galleryImages"), "2023-09-01-preview");
                     if (UseMsi)
                     {
                         armClient = new ArmClient(new DefaultAzureCredential(), null, options);
@@ -740,7 +740,7 @@ public static class AuthenticationEngine
                    
                     ArmClientOptions options = new() { Environment = Tools.Az.GetAzureArmEnvironmentFromName(AadEndpoints!),
                         Transport = new Azure.Core.Pipeline.HttpClientTransport(httpClient) };
-                    options.SetApiVersion(new ResourceType("Microsoft.AzureStackHCI/galleryImages"), "2023-09-01-preview");
+                    options.SetApiVersion(new Azure.Core.ResourceType("Microsoft.AzureStackHCI/galleryImages"), "2023-09-01-preview");
                     
                     if (UseMsi)
                     {

@@ -28,6 +28,21 @@ namespace HydraShared
 {
     public class AzureResources
     {
+        /// <summary>
+        /// A location of a subscription; metadata.regionType tells physical from logical regions.
+        /// </summary>
+        public class SubRegions
+        {
+            public string Name { get; set; }
+            public string DisplayName { get; set; }
+            public SubRegionsMetadata Metadata { get; set; } = new();
+
+            public class SubRegionsMetadata
+            {
+                public string RegionType { get; set; }
+            }
+        }
+
         #region Static functions
 
         const string ApiManagement = "2020-06-01";
@@ -454,7 +469,7 @@ namespace HydraShared
                         {
                             if (response1.StatusCode == HttpStatusCode.OK)
                             {
-                                logger.LogInformation($"File handle on share {share} closed: {handle.Path}", null, "FileSharesOpenFileCloseAsync");
+                                logger.LogInformation($"File handle on share {share} closed: {handle.Path}", correlation, "FileSharesOpenFileCloseAsync");
                             }
                             else
                             {

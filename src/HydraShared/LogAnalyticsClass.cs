@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using HydraShared.Entities;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Tools;
+using static HydraShared.Tools;
 
 namespace HydraShared
 {

@@ -10,7 +10,7 @@ using Azure.ResourceManager.OperationalInsights;
 using Azure.ResourceManager.OperationalInsights.Models;
 using Azure.ResourceManager.Resources;
 using Azure.ResourceManager.Storage.Models;
-using HydraShared.Tools;
+using static HydraShared.Tools;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

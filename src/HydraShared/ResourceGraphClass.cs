@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using HydraShared.Entities;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Tools;
+using static HydraShared.Tools;
 
 namespace HydraShared
 {

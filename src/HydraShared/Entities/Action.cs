@@ -14,6 +14,7 @@ namespace HydraShared.Entities
         ///     Name of the component/class from where the action have been started
         /// </summary>
         public string CreatedFrom { get; set; }
+        public string Executor { get; set; }
 
         public DateTime CreatedUtc { get; set; } = DateTime.UtcNow;
 

@@ -1,4 +1,3 @@
-using HydraShared.Interfaces;
 using System;
 
 namespace HydraShared.Entities

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using HydraShared.Classes;
-using HydraShared.SystemState;
 
 namespace HydraShared.Entities;
 

@@ -367,7 +367,7 @@ namespace HydraShared.Entities
 
                     // Older versions are fetched only when the newest secret fails its connection
                     // test.
-                    if ((await TestSqlServerConnection(_connectionString)).Item1 == SqlConnectionType.Other)
+                    if ((await TestSqlServerConnection(_connectionString)).Item1 == SqlConnectionType.Failed)
                     {
                         _logger.LogInformation("Getting older ConnectionStrings while the main string is not working.");
 
@@ -399,7 +399,7 @@ namespace HydraShared.Entities
                             if (!string.IsNullOrEmpty(oldConnectionString.Value))
                             {
                                 _logger.LogInformation("Testing connection string version " + oldConnectionString.Properties.Version);
-                                if ((await TestSqlServerConnection(oldConnectionString.Value)).Item1 != SqlConnectionType.Other)
+                                if ((await TestSqlServerConnection(oldConnectionString.Value)).Item1 != SqlConnectionType.Failed)
                                 {
                                     currentVersion = oldConnectionString.Properties.Version;
                                     SetConnectionString(oldConnectionString.Value);

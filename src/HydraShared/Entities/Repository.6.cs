@@ -362,7 +362,7 @@ public static partial class Repository
         }
         catch (Exception exception)
         {
-            _logger.LogError(exception, "Error while storing user session data to disk", null,
+            _logger.LogError(exception, "Error while storing user session data to disk", correlation,
                 nameof(UserSessionsObjLocalDbSetOrUpdateAsync));
             return false;
         }

@@ -1,5 +1,3 @@
-using HydraShared.Commands;
-using HydraShared.Dao;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

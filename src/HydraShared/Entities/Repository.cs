@@ -1,5 +1,5 @@
+using Microsoft.Extensions.Logging;
 using AutoMapper;
-using HydraShared.Managed;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;

@@ -367,7 +367,7 @@ namespace HydraShared.Entities
         /// Hides the base SaveChanges with a bool result. Any failure is logged and comes back as
         /// false instead of an exception, so callers must check the result.
         /// </summary>
-        public bool SaveChanges()
+        public new bool SaveChanges()
         {
             try
             {                

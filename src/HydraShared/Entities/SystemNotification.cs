@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
 
 namespace HydraShared.Entities
 {
@@ -27,5 +28,19 @@ namespace HydraShared.Entities
         public DateTime ValidToUtc { get; set; } = DateTime.UtcNow.AddMinutes(5);
         public DateTime TimeStampUtc { get; set; } = DateTime.UtcNow;
         public string? SceneDisplayName { get; set; }
+
+        /// <summary>
+        /// How long a notice stays valid from now, by its type and by its severity.
+        /// </summary>
+        public class TtlClass
+        {
+            public int TtlFromNowSeconds { get; init; }
+        }
+
+        [NotMapped]
+        public TtlClass PriorityClass => new() { TtlFromNowSeconds = Type == SystemNotificationType.PrincipalIssue ? 3600 : 86400 };
+
+        [NotMapped]
+        public TtlClass SeverityClass => new() { TtlFromNowSeconds = 200 * (int)Severity };
     }
 }

@@ -1,0 +1,8 @@
+namespace HydraShared
+{
+    public class AzResourceIdNameDesc
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}

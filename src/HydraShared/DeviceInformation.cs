@@ -1,0 +1,6 @@
+namespace Websockets
+{
+    public class DeviceInformation
+    {
+    }
+}

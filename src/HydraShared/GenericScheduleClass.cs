@@ -1,0 +1,13 @@
+namespace HydraShared
+{
+    public class GenericScheduleClass
+    {
+        public enum RepeatMonthEnum
+        {
+        }
+
+        public enum RepeatWeekEnum
+        {
+        }
+    }
+}
