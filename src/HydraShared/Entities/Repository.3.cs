@@ -661,7 +661,7 @@ namespace HydraShared.Entities
                         }
                         else if (File.Exists(filePath + ".A"))
                         {
-                            content = await File.ReadAllBytesAsync(filePath);
+                            content = await File.ReadAllBytesAsync(filePath + ".A");
                         }
                     }
                     catch (Exception ex)  // Catch the exception and handle it here.
@@ -711,7 +711,7 @@ namespace HydraShared.Entities
                         }
                         else if (File.Exists(filePath + ".A"))
                         {
-                            content = await File.ReadAllTextAsync(filePath);
+                            content = await File.ReadAllTextAsync(filePath + ".A");
                         }
                     }
                     catch (Exception ex)  // Catch the exception and handle it here.
