@@ -294,10 +294,9 @@ public static partial class Repository
                 
                 if (index > -1)
                 {
+                    // The incoming item takes over the stored Id, then replaces the entry.
+                    userSessionEntity.Id = _userSessionEntities[index].Id;
                     _userSessionEntities[index] = userSessionEntity;
-                    // This assignment has no effect, because the slot now holds userSessionEntity
-                    // itself, so the incoming Id is kept.
-                    _userSessionEntities[index].Id = userSessionEntity.Id;
                 }
                 else
                 {

@@ -70,11 +70,11 @@ namespace HydraShared.Entities
                 }
                 
                 //Delete
-                var userSessionsDelete = (await sTmp).Where(n => userSessionsEntity.All(x => x.ResourceId != n.ResourceId))
+                var userSessionsDelete = (await sTmp).Where(n => userSessionsEntity.All(x => !string.Equals(x.ResourceId, n.ResourceId, StringComparison.CurrentCultureIgnoreCase)))
                     .ToList();
                 // Rows whose resource id is absent from the incoming list are removed; this
-                // comparison is exact and case sensitive, unlike the match above, and an empty
-                // incoming list removes every row for this host pool.
+                // comparison ignores case like the match above, and an empty incoming list
+                // removes every row for this host pool.
                 if (userSessionsDelete.Any())
                     rx.UserSessions.RemoveRange(userSessionsDelete);                
 
