@@ -9,7 +9,7 @@ using static HydraShared.AzureResources.QuotaHandling;
 namespace WorkerEngine.Tests;
 
 /// <summary>J18 subscriptions, regions, sizes, SKUs, resource groups, native scaling; J19 file shares; J20 compute quota — AzureResources against the ARM and file-service stand-ins.</summary>
-public class AzureResourcesTests
+public class AzureResourcesTests : IAsyncLifetime
 {
     internal const string Sub = CloudStandIn.Subscription;
     internal const string Account = "/subscriptions/" + Sub + "/resourceGroups/rg-avd-hosts/providers/Microsoft.Storage/storageAccounts/hydrastorage01";
@@ -34,6 +34,17 @@ public class AzureResourcesTests
         Assert.True(await AuthenticationEngine.SceneLoadAsync());
         return AuthenticationEngine.AuthenticationScenes.Single(s => s.Id == SceneId);
     }
+
+    /// <summary>Switched off after each test, so that later tests load scenes of their own.</summary>
+    internal static async Task SceneOffAsync()
+    {
+        var scene = await Repository.SceneGetAsync(SceneId);
+        scene.Enabled = false;
+        await Repository.ScenesSetOrUpdateAsync(scene);
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => SceneOffAsync();
 
     [Fact]
     public async Task SubscriptionsRegionsSizesSkusGroupsAndScaling()

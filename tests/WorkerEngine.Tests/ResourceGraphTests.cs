@@ -4,8 +4,11 @@ using Xunit;
 namespace WorkerEngine.Tests;
 
 /// <summary>J21 Resource Graph queries (ResourceGraphClass) and J4 the Log Analytics workspace with its shared keys (LogAnalyticsClass).</summary>
-public class ResourceGraphTests
+public class ResourceGraphTests : IAsyncLifetime
 {
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => AzureResourcesTests.SceneOffAsync();
+
     const string Rg = "/subscriptions/" + AzureResourcesTests.Sub + "/resourceGroups/rg-avd-hosts/providers/";
 
     [Fact]
