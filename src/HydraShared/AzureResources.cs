@@ -946,7 +946,7 @@ namespace HydraShared
                         Content = new StringContent(JsonConvert.SerializeObject(body), null, "application/json")
                     };
 
-                    var result = await GetStringFromResourceAsync<SubscriptionUsage>(httpRequest, auth, logger, correlation);
+                    var result = await GetStringFromResourceAsync<SubscriptionUsage>(httpRequest, auth, logger, body, correlation);
 
                     // The body is checked for an error object first, because
                     // GetStringFromResourceAsync returns bodies for failed calls too.
@@ -1157,7 +1157,7 @@ namespace HydraShared
                 try
                 {
                     var httpRequest = new HttpRequestMessage(HttpMethod.Get, new System.Uri(Tools.Az.GetAzureEnvironmentFromName(auth.ResEndpoints!).ResourceManagerEndpoint + id.TrimStart('/') + @"?api-version=2021-03-15-preview"));
-                    var result = await GetStringFromResourceAsync<SubscriptionUsage>(httpRequest, auth, logger, correlation)!;
+                    var result = await GetStringFromResourceAsync<SubscriptionUsage>(httpRequest, auth, logger, null, correlation)!;
                     var error = Tools.JsonTryDeserialize<ErrorResponse>(result!);
                     if (error?.error != null)
                     {
