@@ -89,7 +89,7 @@ public static class Winget
 
             Console.WriteLine("Working with the SQLite DB");
             // Query the sources
-            var connectionString = "Data Source='" + System.IO.Path.GetTempPath() + @"\msix-source\Public\index.db';Version=3;";
+            var connectionString = "Data Source='" + System.IO.Path.Combine(System.IO.Path.GetTempPath() + "\\msix-source", "Public", "index.db") + "';Version=3;";
             var db = new SQLiteConnection
             {
                 ConnectionString = connectionString
