@@ -1020,8 +1020,9 @@ public static class AuthenticationEngine
             public async Task ServicePrincipalInvalidLoggingTest( Exception e)
             {
                 // The error codes AADSTS7000222, AADSTS7000215 and AADSTS700016 trigger the alert.
-                // All other errors return silently.
-                if (e.Message.Contains("AADSTS7000222") || e.Message.Contains("AADSTS7000215") || e.Message.Contains("AADSTS700016"))
+                // All other errors return silently. The codes are looked for in inner exceptions
+                // too: Azure.Identity keeps the sign-in error in the inner MSAL exception.
+                if (e.ToString().Contains("AADSTS7000222") || e.ToString().Contains("AADSTS7000215") || e.ToString().Contains("AADSTS700016"))
                 {
                     await ServicePrincipalInvalidLogging(e.Message);
                 }
@@ -1048,7 +1049,7 @@ public static class AuthenticationEngine
                         $"A service principal configuration is invalid or the secret expired. Check the tenant configuration of {name}.\nError message: {message}",
                     Type = SystemNotificationType.PrincipalIssue
                 };
-                var validTo = await Repository.SystemNotificationValidToGetAsync(systemNotification);
+                var validTo = await Repository.GetSystemNotificationValidToAsync(systemNotification);
                 // Sends the Teams message only when no notification exists or the previous one has
                 // expired. The notification record is written in every case, which refreshes its
                 // validity.
