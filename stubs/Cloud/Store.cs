@@ -25,7 +25,7 @@ public static class S
     public static JsonArray JArr(IEnumerable<JsonNode> items) => new(items.Select(x => x?.DeepClone()).ToArray());
     public static JsonObject Error(string code, string message) => new() { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
 
-    /// <summary>Parses JSON leniently, as the services do: raw control characters inside strings are accepted.</summary>
+    /// <summary>Parses JSON leniently, as the services do: raw control characters inside strings and trailing commas are accepted.</summary>
     public static JsonNode Parse(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return null;
@@ -38,7 +38,7 @@ public static class S
             esc = inStr && !esc && c == '\\';
             sb.Append(c);
         }
-        try { return JsonNode.Parse(sb.ToString()); } catch { return null; }
+        try { return JsonNode.Parse(sb.ToString(), documentOptions: new JsonDocumentOptions { AllowTrailingCommas = true }); } catch { return null; }
     }
 
     /// <summary>JSON merge patch: objects merge, null removes, anything else replaces.</summary>
