@@ -72,6 +72,8 @@ public static class Arm
                 p["immutableId"] = Str(old?["properties"], "immutableId") ?? Str(p, "immutableId") ?? (dcr ? "dcr-" : "dce-") + Guid.NewGuid().ToString("N");
                 if (!dcr) p["logsIngestion"] ??= new JsonObject { ["endpoint"] = Ingest };
                 else if (Eq(Str(body, "kind"), "Direct")) p["endpoints"] ??= new JsonObject { ["logsIngestion"] = Ingest };
+                foreach (var d in Objs(p["destinations"]?["logAnalytics"])) // the service adds each workspace's customer id
+                    if (Res.TryGetValue(Norm(Str(d, "workspaceResourceId")), out var ws) && Str(ws["properties"], "customerId") is string cid) d["workspaceId"] = cid;
             }
             return Res[id] = body;
         }
