@@ -212,7 +212,7 @@ public class LogAnalyticsTests
         Assert.True(await engine.MigrateTableAsync("Legacy")); // no longer classic: nothing to do
         var fresh = NewEngine();
         Assert.True(await fresh.InitializeEngineResourceAccess());
-        Assert.True(await fresh.CreateOrUpdateTableAsync("Legacy", "Legacy", new Sample()));
+        Assert.True(await fresh.CreateOrUpdateTableAsync("Legacy", "Legacy", typeof(Sample).AssemblyQualifiedName));
     }
 
     [Fact]
@@ -234,9 +234,13 @@ public class LogAnalyticsTests
         Assert.Equal("Direct", await engine.GetDrcResourceKind(direct));
         var viaRule = NewEngine(direct);
         Assert.True(await viaRule.InitializeEngineResourceAccess());
-        Assert.True(await viaRule.CreateOrUpdateTableAsync("Direct", "Direct rows", new Sample()));
-        Assert.True(await viaRule.UploadDataAsync("Direct", new Sample { Message = "direct " + Run }));
-        Assert.NotNull(await WaitForAsync("ingestion", r => HasRow(r, "Message", "direct " + Run), 5));
+        // The old naming: the flattened keys of an uploaded row are the columns declared from the sample.
+        Assert.True(await viaRule.CreateOrUpdateTableAsync("Direct", "Direct rows", new Sample(), useOldNamingSchema: true));
+        var declared = (await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], direct, StringComparison.OrdinalIgnoreCase))["body"]["properties"]["streamDeclarations"]["Custom-Direct_CL"]["columns"];
+        Assert.True(await viaRule.UploadDataAsync("Direct", new Sample { Message = "direct " + Run, Tags = new() { "x" } }, useOldNamingSchema: true));
+        var got = await WaitForAsync("ingestion", r => HasRow(r, "Message_s", "direct " + Run), 5);
+        Assert.Equal(declared.Select(c => (string)c["name"]).Order(), ((JObject)got["rows"][0]).Properties().Select(p => p.Name).Order());
+        Assert.Contains(declared, c => (string)c["name"] == "Ref_g" && (string)c["type"] == "string");
 
         Assert.False(await NewEngine(Rg + "/providers/Microsoft.Insights/dataCollectionRules/none").InitializeEngineResourceAccess());
     }
