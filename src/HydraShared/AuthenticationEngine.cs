@@ -1048,7 +1048,7 @@ public static class AuthenticationEngine
                         $"A service principal configuration is invalid or the secret expired. Check the tenant configuration of {name}.\nError message: {message}",
                     Type = SystemNotificationType.PrincipalIssue
                 };
-                var validTo = await Repository.SystemNotificationValidToGetAsync(systemNotification);
+                var validTo = await Repository.GetSystemNotificationValidToAsync(systemNotification);
                 // Sends the Teams message only when no notification exists or the previous one has
                 // expired. The notification record is written in every case, which refreshes its
                 // validity.
