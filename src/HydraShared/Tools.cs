@@ -153,7 +153,9 @@ namespace HydraShared
             }
 
             /// <summary>
-            /// Tries the key, then each fallback key; null when the text is empty or no key fits.
+            /// Tries the key, then each fallback key; null when the text is empty or no key fits. A wrong
+            /// key that passes the padding check by chance (about one in 256) almost never yields valid UTF-8, so it
+            /// falls through to the next key instead of returning garbage.
             /// </summary>
             public static string? DecryptString(string cipherText, string key, List<string> fallbackKeys = null)
             {
@@ -165,7 +167,7 @@ namespace HydraShared
                         var data = Convert.FromBase64String(cipherText);
                         using var aes = Aes.Create();
                         aes.Key = KeyBytes(candidate);
-                        return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
+                        return new UTF8Encoding(false, true).GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
                     }
                     catch (Exception)
                     {

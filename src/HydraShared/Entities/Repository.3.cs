@@ -108,9 +108,9 @@ namespace HydraShared.Entities
                     // Under MSI the current strings may already use Entra ID. The process only
                     // falls back to searching older secret versions when neither string logs in
                     // with SQL credentials.
-                    if ((await TestSqlServerConnection(currentConnectionString)).Item1 != SqlConnectionType.UsingConnectionString)
+                    if ((await TestSqlServerConnection(currentConnectionString, true)).Item1 != SqlConnectionType.UsingConnectionString)
                     {
-                        if ((await TestSqlServerConnection(currentConnectionStringNative)).Item1 != SqlConnectionType.UsingConnectionString)
+                        if ((await TestSqlServerConnection(currentConnectionStringNative, true)).Item1 != SqlConnectionType.UsingConnectionString)
                         {
                             _logger.LogInformation("Enumerate all connection strings to find a SQL login into the DB");
                             List<KeyVaultSecret> connectionStringVersions = new List<KeyVaultSecret>();
@@ -147,7 +147,7 @@ namespace HydraShared.Entities
                             // null and only the index flag is set.
                             foreach(KeyVaultSecret connectionStringVersion in connectionStringVersions)
                             {
-                                if((await TestSqlServerConnection(connectionStringVersion.Value)).Item1 == SqlConnectionType.UsingConnectionString)
+                                if((await TestSqlServerConnection(connectionStringVersion.Value, true)).Item1 == SqlConnectionType.UsingConnectionString)
                                 {
                                     _logger.LogInformation("Found a working version (" + connectionStringVersion.Properties.Version + ").");
                                     masterDbConnectionString = connectionStringVersion.Value;
