@@ -49,6 +49,7 @@ public static class Program
             await Hydra.InitializeDatabaseConnectionAndLogAnalyticsAsync();
             await HydraLicense.UpdateLicenseAsync();
             await Hydra.IsUsVersion();
+            await AuthenticationEngine.SetAllCryptoKeys();
             await AuthenticationEngine.SceneLoadAsync();
             logger.LogInformation("Engine started; press Ctrl+C to stop");
 
