@@ -20,6 +20,19 @@ public static class TestEngine
     public static Mapper Mapper { get; private set; }
     public static IConfiguration Configuration { get; private set; }
 
+    /// <summary>
+    /// Managed identity points at the stand-in on loopback before any credential is made, so no
+    /// test lets a credential probe the link-local metadata address.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointManagedIdentityAtLoopback()
+    {
+        Environment.SetEnvironmentVariable("IDENTITY_ENDPOINT", "http://127.0.0.1:42356/msi/token");
+        Environment.SetEnvironmentVariable("IDENTITY_HEADER", "hydra-standin-identity-header");
+        Environment.SetEnvironmentVariable("MSI_ENDPOINT", "http://127.0.0.1:42356/msi/token");
+        Environment.SetEnvironmentVariable("MSI_SECRET", "hydra-standin-identity-header");
+    }
+
     public static IConfiguration BuildConfiguration(IDictionary<string, string> settings = null)
     {
         var values = new Dictionary<string, string>
