@@ -119,20 +119,6 @@ namespace HydraShared
                 if (Is(name, "Gov")) return ArmEnvironment.AzureGovernment;
                 return ArmEnvironment.AzurePublicCloud;
             }
-
-            public static string GetLogAnalyticsEndpointQuery(string cloudName)
-            {
-                if (Is(cloudName, "China")) return "https://api.loganalytics.azure.cn/v1";
-                if (Is(cloudName, "Gov")) return "https://api.loganalytics.us/v1";
-                return "https://api.loganalytics.io/v1";
-            }
-
-            public static string GetLogAnalyticsEndpointUpload(string cloudName)
-            {
-                if (Is(cloudName, "China")) return ".ods.opinsights.azure.cn";
-                if (Is(cloudName, "Gov")) return ".ods.opinsights.azure.us";
-                return ".ods.opinsights.azure.com";
-            }
         }
 
         /// <summary>

@@ -5,7 +5,8 @@ namespace WorkerEngine.Tests;
 
 /// <summary>
 /// Reaches the Azure stand-in (stubs/Cloud, started by .ci/run) over its control API, and sets
-/// the environment the engine has on an App Service that uses it.
+/// the environment the engine has on an App Service that uses it (managed identity is pointed
+/// at it by TestEngine's module initializer).
 /// </summary>
 public static class CloudStandIn
 {
@@ -16,10 +17,6 @@ public static class CloudStandIn
 
     public static void UseAppServiceEnvironment()
     {
-        Environment.SetEnvironmentVariable("IDENTITY_ENDPOINT", "http://127.0.0.1:42356/msi/token");
-        Environment.SetEnvironmentVariable("IDENTITY_HEADER", "hydra-standin-identity-header");
-        Environment.SetEnvironmentVariable("MSI_ENDPOINT", "http://127.0.0.1:42356/msi/token");
-        Environment.SetEnvironmentVariable("MSI_SECRET", "hydra-standin-identity-header");
         Environment.SetEnvironmentVariable("WEBSITE_SITE_NAME", "hydra-engine");
         Environment.SetEnvironmentVariable("WEBSITE_RESOURCE_GROUP", "rg-hydra");
         Environment.SetEnvironmentVariable("WEBSITE_OWNER_NAME", Subscription + "+westeurope");
