@@ -43,7 +43,7 @@ public class ProConsoleLoggerConfiguration
             {
                 // On App Service, logs go under %home%\LogFiles. If that fails, the current
                 // directory is used, and the temp path is the last resort.
-                FilePath = HydraShared.Config.UseAppServiceLogFilePath ? Environment.GetEnvironmentVariable("home") + "\\LogFiles" : Environment.CurrentDirectory;
+                FilePath = HydraShared.Config.UseAppServiceLogFilePath ? Path.Combine(Environment.GetEnvironmentVariable("home"), "LogFiles") : Environment.CurrentDirectory;
                 Directory.CreateDirectory(FilePath);
 
             }
@@ -240,22 +240,22 @@ public class ProConsoleLogger : ILogger
             {
                 try
                 {
-                    FileInfo fl = new FileInfo(_config.FilePath + "\\" + _config.FileName);
+                    FileInfo fl = new FileInfo(Path.Combine(_config.FilePath, _config.FileName));
                     // Rotation keeps one generation: the current file is moved to ".old",
                     // replacing any earlier one. If the file does not exist yet, the size check
                     // throws and the catch skips rotation.
                     if (fl.Length > _config.MaxFileSize)
                     {
-                        if (File.Exists(_config.FilePath + "\\" + _config.FileName + ".old"))
+                        if (File.Exists(Path.Combine(_config.FilePath, _config.FileName) + ".old"))
                         {
-                            File.Delete(_config.FilePath + "\\" + _config.FileName + ".old");
+                            File.Delete(Path.Combine(_config.FilePath, _config.FileName) + ".old");
                         }
-                        File.Move(_config.FilePath + "\\" + _config.FileName, _config.FilePath + "\\" + _config.FileName + ".old");
+                        File.Move(Path.Combine(_config.FilePath, _config.FileName), Path.Combine(_config.FilePath, _config.FileName) + ".old");
                     }
                 }
                 catch { }
 
-                using (StreamWriter writer = new StreamWriter(_config.FilePath + "\\" + _config.FileName, append: true))
+                using (StreamWriter writer = new StreamWriter(Path.Combine(_config.FilePath, _config.FileName), append: true))
                 {
                     string firstChar = "";
                     foreach (string s in msg.Split(new char[] { '\n' }))

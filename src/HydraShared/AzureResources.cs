@@ -822,9 +822,9 @@ namespace HydraShared
                             Directory.CreateDirectory(Config.LocalDataPath);
                         }
 
-                        if (File.Exists(Config.LocalDataPath + @"\AzureVmFamily.json"))
+                        if (File.Exists(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json")))
                         {
-                            var json = await File.ReadAllTextAsync(Config.LocalDataPath + @"\AzureVmFamily.json");
+                            var json = await File.ReadAllTextAsync(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json"));
                             try
                             {
                                 _vm2Family = JsonConvert.DeserializeObject<ConcurrentDictionary<string, VmSku>>(json);
@@ -832,7 +832,7 @@ namespace HydraShared
                             catch (Exception)
                             {
                                 // A corrupt cache file is deleted and replaced with an empty map.
-                                System.IO.File.Delete(Config.LocalDataPath + @"\AzureVmFamily.json");
+                                System.IO.File.Delete(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json"));
                                 _vm2Family = new ConcurrentDictionary<string, VmSku>();
                             }
                         }
@@ -885,9 +885,9 @@ namespace HydraShared
                             // The file is written to a temporary name and then moved over the old
                             // one, so a crash does not leave a half-written file in place. Write
                             // errors are ignored.
-                            await File.WriteAllTextAsync(Config.LocalDataPath + @"\AzureVmFamily.A.json", JsonConvert.SerializeObject(_vm2Family));
-                            if (File.Exists(Config.LocalDataPath + @"\AzureVmFamily.json")) File.Delete(Config.LocalDataPath + @"\AzureVmFamily.json");
-                            File.Move(Config.LocalDataPath + @"\AzureVmFamily.A.json", Config.LocalDataPath + @"\AzureVmFamily.json");
+                            await File.WriteAllTextAsync(Path.Combine(Config.LocalDataPath, "AzureVmFamily.A.json"), JsonConvert.SerializeObject(_vm2Family));
+                            if (File.Exists(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json"))) File.Delete(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json"));
+                            File.Move(Path.Combine(Config.LocalDataPath, "AzureVmFamily.A.json"), Path.Combine(Config.LocalDataPath, "AzureVmFamily.json"));
                         }
                         catch (Exception)
                         { }

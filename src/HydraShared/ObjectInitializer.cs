@@ -13,7 +13,8 @@ namespace HydraShared
                 throw new ArgumentNullException(nameof(obj));
 
             // Properties come from the static type T rather than the runtime type, so members only
-            // declared on a derived class are not visited.
+            // declared on a derived class are not visited. A nested object created below is visited
+            // with its own type as T.
             foreach (var prop in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanWrite))
             {
@@ -42,7 +43,7 @@ namespace HydraShared
                     else if (type.IsClass && type != typeof(string))
                     {
                         var instance = Activator.CreateInstance(type);
-                        InitializeIfNull(instance);
+                        typeof(ObjectInitializer).GetMethod(nameof(InitializeIfNull)).MakeGenericMethod(type).Invoke(null, new[] { instance });
                         prop.SetValue(obj, instance);
                     }
                 }

@@ -163,7 +163,7 @@ public class AzureResourcesTests : IAsyncLifetime
 
         var sku = await GetVmSizeInfoAsync(size, Sub, loc, auth, TestEngine.Logger);
         Assert.Equal((family, 4), (sku.Family, sku.Cores));
-        Assert.Contains(size.ToLower(), File.ReadAllText(Config.LocalDataPath + @"\AzureVmFamily.json"));
+        Assert.Contains(size.ToLower(), File.ReadAllText(Path.Combine(Config.LocalDataPath, "AzureVmFamily.json")));
 
         // A new start reads the cache file: the SKU is found even where the subscription lists none.
         typeof(AzureResources.QuotaHandling).GetField("_vm2Family", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);

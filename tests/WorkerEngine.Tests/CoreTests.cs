@@ -24,7 +24,7 @@ public class CoreTests
 
         logger.LogInformation("Host pool {not a placeholder} checked", scene, correlation);
 
-        var text = File.ReadAllText(folder + "\\engine.log");
+        var text = File.ReadAllText(Path.Combine(folder, "engine.log"));
         Assert.Contains(nameof(LogLineCarriesCallerSceneAndCorrelationToFile), text);
         Assert.Contains("Host pool {not a placeholder} checked", text);
         Assert.Contains($"Scene:{scene.Id}", text);
@@ -41,8 +41,8 @@ public class CoreTests
         logger.LogInformation("first line");
         logger.LogInformation("second line");
 
-        Assert.Contains("first line", File.ReadAllText(folder + "\\engine.log.old"));
-        Assert.DoesNotContain("first line", File.ReadAllText(folder + "\\engine.log"));
+        Assert.Contains("first line", File.ReadAllText(Path.Combine(folder, "engine.log.old")));
+        Assert.DoesNotContain("first line", File.ReadAllText(Path.Combine(folder, "engine.log")));
     }
 
     [Fact]

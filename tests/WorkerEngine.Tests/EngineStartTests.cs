@@ -59,6 +59,7 @@ public class EngineStartTests
         Assert.Contains("Engine stops", log);
         Assert.True(File.Exists(Path.Combine(folder, "sql", "hydra.db")));
         Assert.True(Directory.Exists(Path.Combine(folder, "statistics")));
+        Assert.True(File.Exists(Path.Combine(folder, "LogFiles", "WorkerEngine.log")));
         Assert.Contains(await CloudStandIn.ReceivedAsync("license"), r => r["query"]!.ToString().Contains("id=HYDRA-ENGINE-START.LOCAL"));
     }
 }

@@ -34,6 +34,12 @@ public class LogAnalyticsTests
         public DateTime TimeGenerated { get; set; }
         public Guid Ref { get; set; }
         public List<string> Tags { get; set; }
+        public SampleInner Inner { get; set; }
+    }
+
+    public class SampleInner
+    {
+        public string Note { get; set; }
     }
 
     private static async Task<JObject> WaitForAsync(string kind, Func<JObject, bool> match, int seconds = 20)
@@ -184,7 +190,7 @@ public class LogAnalyticsTests
         Assert.Single(rule["destinations"]["logAnalytics"]);
         Assert.Equal(new[] { "Microsoft-Event", "Custom-Sample_CL" }, rule["dataFlows"].Select(f => (string)f["outputStream"]));
         Assert.Equal("source|extend Ref=toguid(Ref)", (string)rule["dataFlows"][1]["transformKql"]);
-        Assert.Equal("string,int,long,real,boolean,datetime,string,dynamic", string.Join(",", rule["streamDeclarations"]["Custom-Sample_CL"]["columns"].Select(c => (string)c["type"])));
+        Assert.Equal("string,int,long,real,boolean,datetime,string,dynamic,dynamic", string.Join(",", rule["streamDeclarations"]["Custom-Sample_CL"]["columns"].Select(c => (string)c["type"])));
         Assert.NotNull(rule["dataSources"]?["windowsEventLogs"]);
 
         var row = new Sample { Message = "hello " + Run, Count = 2, Bytes = 1L << 40, Ratio = 0.5, Ok = true, TimeGenerated = DateTime.UtcNow, Ref = Guid.NewGuid(), Tags = new() { "a" } };
@@ -237,10 +243,12 @@ public class LogAnalyticsTests
         // The old naming: the flattened keys of an uploaded row are the columns declared from the sample.
         Assert.True(await viaRule.CreateOrUpdateTableAsync("Direct", "Direct rows", new Sample(), useOldNamingSchema: true));
         var declared = (await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], direct, StringComparison.OrdinalIgnoreCase))["body"]["properties"]["streamDeclarations"]["Custom-Direct_CL"]["columns"];
-        Assert.True(await viaRule.UploadDataAsync("Direct", new Sample { Message = "direct " + Run, Tags = new() { "x" } }, useOldNamingSchema: true));
+        Assert.True(await viaRule.UploadDataAsync("Direct", new Sample { Message = "direct " + Run, Tags = new() { "x" }, Inner = new() { Note = "n" } }, useOldNamingSchema: true));
         var got = await WaitForAsync("ingestion", r => HasRow(r, "Message_s", "direct " + Run), 5);
         Assert.Equal(declared.Select(c => (string)c["name"]).Order(), ((JObject)got["rows"][0]).Properties().Select(p => p.Name).Order());
         Assert.Contains(declared, c => (string)c["name"] == "Ref_g" && (string)c["type"] == "string");
+        // The empty sample's nested class is flattened into its members' columns.
+        Assert.Contains(declared, c => (string)c["name"] == "Inner_Note_s" && (string)c["type"] == "string");
 
         Assert.False(await NewEngine(Rg + "/providers/Microsoft.Insights/dataCollectionRules/none").InitializeEngineResourceAccess());
     }

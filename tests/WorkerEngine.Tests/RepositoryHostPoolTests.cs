@@ -110,7 +110,7 @@ public class RepositoryHostPoolTests
     {
         await TestEngine.StartAsync();
         var hp = Guid.NewGuid();
-        var file = $"{Config.LocalHostPoolStatisticPath}\\{hp}";
+        var file = Path.Combine(Config.LocalHostPoolStatisticPath, hp.ToString());
         // Only the temp file of an interrupted write is there: the first add continues from it.
         var earlier = new List<HostPoolStatisticShortEntity>
         {
@@ -127,14 +127,13 @@ public class RepositoryHostPoolTests
         Assert.Equal(2, read[0].SessionHostsAvailable);
         Assert.False(File.Exists(file + ".A.json"));
 
-        var stale = Path.Combine(Config.LocalHostPoolStatisticPath, $"{Guid.NewGuid()}.json");
-        var fresh = Path.Combine(Config.LocalHostPoolStatisticPath, $"{Guid.NewGuid()}.json");
-        File.WriteAllText(stale, "[]");
-        File.WriteAllText(fresh, "[]");
-        File.SetLastWriteTimeUtc(stale, DateTime.UtcNow.AddHours(-Config.GlobalConfig.HostPoolStatisticDataRetentionInHours - 3));
+        // The file the engine wrote for the pool is aged; one written for another pool stays.
+        var freshPool = Guid.NewGuid();
+        Assert.True(await Repository.LocalHostPoolStatisticDetailsAddAsync(freshPool, new HostPoolStatisticDetail { UserSessions = 1 }));
+        File.SetLastWriteTimeUtc(file + ".json", DateTime.UtcNow.AddHours(-Config.GlobalConfig.HostPoolStatisticDataRetentionInHours - 3));
         Assert.True(await Repository.LocalHostPoolStatisticDetailsDeleteOldDataAsync());
-        Assert.False(File.Exists(stale));
-        Assert.True(File.Exists(fresh));
+        Assert.False(File.Exists(file + ".json"));
+        Assert.True(File.Exists(Path.Combine(Config.LocalHostPoolStatisticPath, $"{freshPool}.json")));
     }
 
     [Fact]

@@ -69,7 +69,7 @@ public class RepositorySessionTests
         var scene = await RepositoryHostPoolTests.NewSceneAsync();
         var hp = Guid.NewGuid();
         var (anna, ben) = ($"anna-{Guid.NewGuid()}@contoso.test", $"ben-{Guid.NewGuid()}@contoso.test");
-        var path = Config.LocalDataPath + "\\UserSessions.dat";
+        var path = Path.Combine(Config.LocalDataPath, "UserSessions.dat");
         var (local, memoryPack, storeEach) = (Config.UseLocalDbUserSessions, Config.UseLocalDbMemoryPack, Config.StoreLocalDataEachSeconds);
         try
         {

@@ -136,14 +136,13 @@ public class RepositoryTests
         Assert.True(reminder.LastReminded > DateTime.UtcNow.AddMinutes(-1));
         Assert.False(await Repository.LocalSpReminderAddAsync(""));
 
-        var stale = Path.Combine(Config.LocalSpReminderPath, $"{Guid.NewGuid()}.json");
-        var fresh = Path.Combine(Config.LocalSpReminderPath, $"{Guid.NewGuid()}.json");
-        File.WriteAllText(stale, "{}");
-        File.WriteAllText(fresh, "{}");
-        File.SetLastWriteTimeUtc(stale, DateTime.UtcNow.AddMonths(-Config.SpReminderIntervalMonth).AddDays(-1));
+        // The engine's file for this user is aged: the purge removes it, another user's fresh one stays.
+        var freshUpn = $"Fresh-{Guid.NewGuid()}@contoso.test";
+        Assert.True(await Repository.LocalSpReminderAddAsync(freshUpn));
+        File.SetLastWriteTimeUtc(Path.Combine(Config.LocalSpReminderPath, reminder.Upn + ".json"), DateTime.UtcNow.AddMonths(-Config.SpReminderIntervalMonth).AddDays(-1));
         Assert.True(await Repository.SpReminderDeleteOldDataAsync());
-        Assert.False(File.Exists(stale));
-        Assert.True(File.Exists(fresh));
+        Assert.Null((await Repository.LocalSpReminderGetAsync(upn.ToLowerInvariant())).Upn);
+        Assert.Equal(freshUpn.GetHash(), (await Repository.LocalSpReminderGetAsync(freshUpn)).Upn);
     }
 
     [Fact]

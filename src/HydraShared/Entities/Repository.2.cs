@@ -217,14 +217,14 @@ namespace HydraShared.Entities
                         // real ".json" file, so a reader never opens a half-written reminder.
                         // File.Move does not overwrite by default, which is why the old file is
                         // deleted first.
-                        await File.WriteAllTextAsync(Config.LocalSpReminderPath + "\\" + hash + ".A.json", JsonConvert.SerializeObject(newEntity));
+                        await File.WriteAllTextAsync(Path.Combine(Config.LocalSpReminderPath, hash + ".A.json"), JsonConvert.SerializeObject(newEntity));
 
-                        if(File.Exists(Config.LocalSpReminderPath + "\\" + hash + ".json"))
+                        if(File.Exists(Path.Combine(Config.LocalSpReminderPath, hash + ".json")))
                         {
-                            File.Delete(Config.LocalSpReminderPath + "\\" + hash + ".json");
+                            File.Delete(Path.Combine(Config.LocalSpReminderPath, hash + ".json"));
                         }
                         
-                        File.Move(Config.LocalSpReminderPath + "\\" + hash + ".A.json", Config.LocalSpReminderPath + "\\" + hash + ".json");
+                        File.Move(Path.Combine(Config.LocalSpReminderPath, hash + ".A.json"), Path.Combine(Config.LocalSpReminderPath, hash + ".json"));
                     }
                 }
                 catch (Exception ex)
@@ -268,7 +268,7 @@ namespace HydraShared.Entities
                     {
                         var hash = upn.GetHash();
 
-                        using (StreamReader file = new(Config.LocalSpReminderPath + "\\" + hash + ".json"))
+                        using (StreamReader file = new(Path.Combine(Config.LocalSpReminderPath, hash + ".json")))
                         {
                             return JsonConvert.DeserializeObject<SpReminderEntity>(await file.ReadToEndAsync());
                         }

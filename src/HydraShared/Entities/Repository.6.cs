@@ -406,12 +406,12 @@ public static partial class Repository
                 var d8 = DateTime.UtcNow;
                 if (Config.UseLocalDbMemoryPack)
                 {
-                    byte[] content = await ReadListFromDisk($"{Config.LocalDataPath}\\UserSessions.dat");
+                    byte[] content = await ReadListFromDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat"));
                     userSessions = MemoryPackSerializer.Deserialize<List<UserSessionEntity>>(content);
                 }
                 else
                 {
-                    userSessions = JsonConvert.DeserializeObject<List<UserSessionEntity>>(await ReadJsonListFromDisk($"{Config.LocalDataPath}\\UserSessions.dat"));
+                    userSessions = JsonConvert.DeserializeObject<List<UserSessionEntity>>(await ReadJsonListFromDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat")));
                 }
                 _logger.LogDebug($"Decoding local users session db took {(DateTime.UtcNow - d8).TotalSeconds}");
                 if (userSessions != null)

@@ -231,12 +231,12 @@ public static partial class Repository
                     // same UseLocalDbMemoryPack setting as the writer.
                     if (Config.UseLocalDbMemoryPack)
                     {
-                        await WriteListToDisk(Config.LocalDataPath + "\\UserSessions.dat",
+                        await WriteListToDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat"),
                             MemoryPackSerializer.Serialize(_userSessionEntities));
                     }
                     else
                     {
-                        await WriteListToDisk(Config.LocalDataPath + "\\UserSessions.dat",
+                        await WriteListToDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat"),
                             JsonConvert.SerializeObject(_userSessionEntities, Newtonsoft.Json.Formatting.None));
                     }
                 }

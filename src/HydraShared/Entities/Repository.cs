@@ -413,17 +413,17 @@ WHERE ChangedUtc<{0};", dateTimeUtc.ToString("s"));
                     hostPoolStatisticShortList = new HostPoolStatisticShortList();
                     _hostPoolStatisticShortLists[hostPoolId] = hostPoolStatisticShortList;
 
-                    if (System.IO.File.Exists($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json"))
+                    if (System.IO.File.Exists(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json")))
                     {
                         var fileTx =
-                            await System.IO.File.ReadAllTextAsync($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json");
+                            await System.IO.File.ReadAllTextAsync(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json"));
                         hostPoolStatisticShortList.HostPoolStatisticShortEntities =
                             JsonConvert.DeserializeObject<List<HostPoolStatisticShortEntity>>(fileTx);
                     }
-                    else if (System.IO.File.Exists($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.A.json"))
+                    else if (System.IO.File.Exists(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.A.json")))
                     {
                         var fileTx =
-                            await System.IO.File.ReadAllTextAsync($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.A.json");
+                            await System.IO.File.ReadAllTextAsync(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.A.json"));
                         hostPoolStatisticShortList.HostPoolStatisticShortEntities =
                             JsonConvert.DeserializeObject<List<HostPoolStatisticShortEntity>>(fileTx);
                     }
@@ -446,14 +446,14 @@ WHERE ChangedUtc<{0};", dateTimeUtc.ToString("s"));
                         // Write to a temp file first, then delete and rename, so the main file is
                         // never replaced by a half-written one; a reader only sees the old or the
                         // new content, or briefly no file.
-                        await System.IO.File.WriteAllTextAsync($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.A.json",
+                        await System.IO.File.WriteAllTextAsync(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.A.json"),
                             JsonConvert.SerializeObject(hostPoolStatisticShortList.HostPoolStatisticShortEntities));
-                        if (System.IO.File.Exists($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json"))
+                        if (System.IO.File.Exists(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json")))
                         {
-                            System.IO.File.Delete($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json");
+                            System.IO.File.Delete(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json"));
                         }
-                        System.IO.File.Move($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.A.json",
-                            $"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json");
+                        System.IO.File.Move(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.A.json"),
+                            Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json"));
                     }
                 }
                 catch (Exception ex)
@@ -485,7 +485,7 @@ WHERE ChangedUtc<{0};", dateTimeUtc.ToString("s"));
             {
                 try
                 {
-                    using StreamReader file = new StreamReader($"{Config.LocalHostPoolStatisticPath}\\{hostPoolId}.json");
+                    using StreamReader file = new StreamReader(Path.Combine(Config.LocalHostPoolStatisticPath, $"{hostPoolId}.json"));
                     // The file holds short entries, but they are read as full details; fields not
                     // present in the file keep their defaults. Results are sorted by time whatever
                     // the file order.
