@@ -108,6 +108,27 @@ public class RepositorySessionTests
     }
 
     [Fact]
+    public async Task LocalStoreKeepsOneOfTwoSessionsWithTheSameResourceIdAndTheOthers()
+    {
+        var scene = await RepositoryHostPoolTests.NewSceneAsync();
+        var (hp, upn) = (Guid.NewGuid(), $"dana-{Guid.NewGuid()}@contoso.test");
+        var (first, again, other) = (Session(scene, hp, upn, "1"), Session(scene, hp, upn, "1"), Session(scene, hp, upn, "2"));
+        Assert.True(await Repository.UserSessionsObjLocalDbSetOrUpdateAsync(new List<UserSessionEntity> { first, again, other }, Corr));
+        Assert.Equal(new[] { again.Id, other.Id }, (await Repository.UserSessionsLocalDbOverviewGetAsync(hp)).Select(s => s.Id));
+    }
+
+    [Fact]
+    public async Task LocalStoreMergesBesideASessionWithoutResourceId()
+    {
+        var scene = await RepositoryHostPoolTests.NewSceneAsync();
+        var (hp, upn) = (Guid.NewGuid(), $"emil-{Guid.NewGuid()}@contoso.test");
+        var (none, other) = (Session(scene, hp, upn, "1"), Session(scene, hp, upn, "2"));
+        none.ResourceId = null;
+        Assert.True(await Repository.UserSessionsObjLocalDbSetOrUpdateAsync(new List<UserSessionEntity> { none, other }, Corr));
+        Assert.Equal(2, (await Repository.UserSessionsLocalDbOverviewGetAsync(hp)).Count);
+    }
+
+    [Fact]
     public async Task JobsAreStoredAndSystemJobsProtectedOnRequest()
     {
         await TestEngine.StartAsync();

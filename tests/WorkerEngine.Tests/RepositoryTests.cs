@@ -43,6 +43,20 @@ public class RepositoryTests
     }
 
     [Fact]
+    public async Task SceneRoleLeavesOutARoleOnOneHostPoolOfTheScene()
+    {
+        var scene = await RepositoryHostPoolTests.NewSceneAsync();
+        var (upn, hp) = ($"pool-{Guid.NewGuid()}@contoso.test", Guid.NewGuid());
+        Assert.True(await Repository.RoleBasedAccessSetAllAsync(new List<RoleBasedAccess>
+        {
+            new() { Id = Guid.NewGuid(), UpnOrGroupName = upn, SceneId = scene.Id, Role = RoleBasedAccessRole.Reader },
+            new() { Id = Guid.NewGuid(), UpnOrGroupName = upn, SceneId = scene.Id, HostPoolId = hp, Role = RoleBasedAccessRole.HostPoolAdmin },
+        }));
+        Assert.Equal(RoleBasedAccessRole.Reader, await Repository.RoleBasedAccessGetEffectiveRoleAsync(upn, null, scene.Id, Guid.Empty));
+        Assert.Equal(RoleBasedAccessRole.HostPoolAdmin, await Repository.RoleBasedAccessGetEffectiveRoleAsync(upn, null, scene.Id, hp));
+    }
+
+    [Fact]
     public async Task ScriptsAndCollectionsAreAllowedOnlyInTheirScene()
     {
         var scene = await RepositoryHostPoolTests.NewSceneAsync();

@@ -293,14 +293,16 @@ namespace HydraShared.Entities
                                     await dbc.Database.ExecuteSqlRawAsync(sqlB);
 
                                     _logger.LogInformation("Set the password to the KeyVault.");
+                                    bool mainStored = false;
                                     try
                                     {
                                         // Both secrets are written only after sqlB succeeded, so
                                         // the vault never holds a password the server does not
                                         // accept. If the second write fails after the first one
-                                        // succeeded, the catch below still restores the old
-                                        // password.
+                                        // succeeded, the catch below restores the old password
+                                        // and the old main connection string.
                                         await client.SetSecretAsync("Hydra-DbConnectionString", newConnectionString);
+                                        mainStored = true;
                                         await client.SetSecretAsync("Hydra-DbConnectionString-Native", newConnectionStringNative);
 
                                         _logger.LogInformation("Setting Hydra-Index");
@@ -366,9 +368,13 @@ namespace HydraShared.Entities
                                         _logger.LogInformation(ex, errorString);
                                         // The database already holds dbSecret but the vault may
                                         // still hold the old strings, so sqlA puts the old
-                                        // password back to match what the vault serves. If this
-                                        // call throws, the outer catch records the error.
+                                        // password back to match what the vault serves, and a
+                                        // main string already written goes back to the one read
+                                        // before. If a call throws, the outer catch records the
+                                        // error.
                                         await dbc.Database.ExecuteSqlRawAsync(sqlA);
+                                        if (mainStored)
+                                            await client.SetSecretAsync("Hydra-DbConnectionString", currentConnectionString);
                                     }
                                 }
                                 catch (Exception ex)
@@ -485,7 +491,7 @@ namespace HydraShared.Entities
                 UseMsi = true;
                 _connectionString = res.Item2;
             }
-            RepositoryContext _dbc = new RepositoryContext();
+            await using RepositoryContext _dbc = new RepositoryContext();
             await _dbc.InitializeAsync(_connectionString, _logger, true);
         }
 

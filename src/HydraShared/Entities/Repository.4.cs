@@ -38,7 +38,7 @@ namespace HydraShared.Entities
                         // The highest enum value wins, so this depends on RoleBasedAccessRole
                         // being declared from least to most access. With hostPoolId empty, only
                         // scene-level entries for sceneId count.
-                        return allRolesForGroupId.Where(n => n.SceneId == sceneId).OrderByDescending(m => m.Role).FirstOrDefault()?.Role ?? RoleBasedAccessRole.NoPermission;
+                        return allRolesForGroupId.Where(n => n.SceneId == sceneId && n.HostPoolId == Guid.Empty).OrderByDescending(m => m.Role).FirstOrDefault()?.Role ?? RoleBasedAccessRole.NoPermission;
                     }
                     else
                     {

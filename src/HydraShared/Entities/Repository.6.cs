@@ -255,8 +255,8 @@ public static partial class Repository
             {
                 foreach (var userSessionEntity in _userSessionEntities)
                 {
-                    idAndIndex.Add(userSessionEntity.Id.ToString(), i);
-                    resourceIdAndIndex.Add($"{userSessionEntity.Scene};{userSessionEntity.ResourceId.ToLower()}", i);
+                    idAndIndex[userSessionEntity.Id.ToString()] = i;
+                    resourceIdAndIndex[$"{userSessionEntity.Scene};{userSessionEntity.ResourceId?.ToLower()}"] = i;
                     i++;
                 }
             }
@@ -308,7 +308,7 @@ public static partial class Repository
             }
             
             // Remove old and duplicates
-            var threshold = DateTime.UtcNow.AddMinutes(-Config.ShowOnlyUpdatedInTheLastSeconds);
+            var threshold = DateTime.UtcNow.AddSeconds(-Config.ShowOnlyUpdatedInTheLastSeconds);
 
             var userSessionEntitiesToRemove = new List<UserSessionEntity>();
 
@@ -320,8 +320,8 @@ public static partial class Repository
             {
                 foreach (var userSessionEntity in _userSessionEntities)
                 {
-                    idAndIndex.Add(userSessionEntity.Id.ToString(), i);
-                    resourceIdAndIndex.Add($"{userSessionEntity.Scene};{userSessionEntity.ResourceId.ToLower()}", i);
+                    idAndIndex[userSessionEntity.Id.ToString()] = i;
+                    resourceIdAndIndex[$"{userSessionEntity.Scene};{userSessionEntity.ResourceId?.ToLower()}"] = i;
                     i++;
                 }
             }
@@ -336,12 +336,9 @@ public static partial class Repository
                     continue;
                 }
 
-                // Every entry's key was added to resourceIdAndIndex in the loop above, so this
-                // check only fails for entries after the point where that loop stopped on a
-                // duplicate key or a null ResourceId.
-                if (!resourceIdAndIndex
-                        .ContainsKey(
-                            $"{_userSessionEntities[index].Scene};{_userSessionEntities[index].ResourceId.ToLower()}"))
+                // resourceIdAndIndex holds the last entry of each Scene and ResourceId, so an
+                // earlier entry with the same key is a duplicate.
+                if (resourceIdAndIndex[$"{_userSessionEntities[index].Scene};{_userSessionEntities[index].ResourceId?.ToLower()}"] != index)
                 {
                     userSessionEntitiesToRemove.Add(_userSessionEntities[index]);
                 }

@@ -143,7 +143,7 @@ public static partial class Repository
                 msiConnectionString = Tools.ConnectionStringRemoveItems(connectionString, new[] { "user id", "password" });
 
                 var tokenProvider = new AzureServiceTokenProvider();
-                var connection = new SqlConnection();
+                using var connection = new SqlConnection();
                 connection.ConnectionString = msiConnectionString;
 
                 string resource = "https://database.windows.net/";
@@ -189,7 +189,7 @@ public static partial class Repository
         try
         {
             string sqlConnectionString = connectionString;
-            var connection = new SqlConnection();
+            using var connection = new SqlConnection();
             connection.ConnectionString = sqlConnectionString;
 
             try

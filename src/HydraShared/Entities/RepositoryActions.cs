@@ -240,6 +240,7 @@ public static partial class Repository
                     catch (Exception ex)
                     {
                         _logger?.LogWarning(ex, "Couldn't update an action", action.Scene);
+                        return false;
                     }
                 }
                     

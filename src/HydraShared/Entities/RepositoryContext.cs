@@ -97,10 +97,10 @@ namespace HydraShared.Entities
                 }
                 catch (Exception e)
                 {
-                    // The failure is only logged and not rethrown, so start-up goes on with
-                    // whatever schema the database has. The finish message below is logged either
-                    // way.
+                    // The failure is logged and rethrown, so start-up does not go on with an
+                    // outdated or half-migrated schema.
                     _logger.LogCritical("Database migration failed {noDBLog} with the following error message: " + e.Message, "");
+                    throw;
                 }
                 
                 _logger.LogInformation("Database migration finish {noDBLog}", "");
