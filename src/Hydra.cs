@@ -654,8 +654,8 @@ public static class Hydra
             throw new Exception("Not running on an app service. Unable to modify the non-existing app service");
         }
 
-        // The client and _engineResourceId are built once and reused. On failure the field stays
-        // null, and the next call tries again.
+        // The client and _engineResourceId are built once and reused. On failure the field is
+        // set back to null, and the next call tries again.
         if (_engineArmClient != null)
         {
             return _engineArmClient;
@@ -712,8 +712,6 @@ public static class Hydra
 
             _engineArmClient = new ArmClient(azureServiceTokenProvider, default, clientOptions);
 
-            // A failure here leaves _engineArmClient set but _engineResourceId unset, and later
-            // calls return that cached client.
             var defaultSubscription = await _engineArmClient.GetDefaultSubscriptionAsync();
 
             // WEBSITE_OWNER_NAME has the form "subscription+…", and the part before '+' is the
@@ -737,6 +735,7 @@ public static class Hydra
         catch (Exception ex)
         {
             _logger.LogError(ex, "Cannot create ARM client for the engine: " + ex.Message);
+            _engineArmClient = null;
             // Callers treat null as "client not available" and do not get the exception.
             return null;
         }

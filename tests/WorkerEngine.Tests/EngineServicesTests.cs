@@ -179,6 +179,26 @@ public class EngineServicesTests
     }
 
     [Fact]
+    public async Task AppServiceRestartBuildsItsClientAgainAfterAFailedSetup()
+    {
+        await TestEngine.StartAsync();
+        CloudStandIn.UseAppServiceEnvironment();
+        foreach (var field in new[] { "_engineArmClient", "_engineResourceId" })
+            typeof(Hydra).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+        var site = $"/subscriptions/{CloudStandIn.Subscription}/resourceGroups/rg-hydra/providers/Microsoft.Web/sites/hydra-engine/restart";
+        async Task<int> Restarts() => (await ReceivedAsync("arm-post", p => string.Equals((string)p["resourcePath"], site, StringComparison.OrdinalIgnoreCase))).Count;
+        var restarts = await Restarts();
+
+        Environment.SetEnvironmentVariable("AzureAd:Cloud", "AzureChinaCloud"); // not served here: the subscription lookup fails
+        try { await Hydra.AppServiceRestart(); }
+        finally { Environment.SetEnvironmentVariable("AzureAd:Cloud", null); }
+        Assert.Equal(restarts, await Restarts());
+
+        Assert.True(await Hydra.AppServiceRestart());
+        Assert.Equal(restarts + 1, await Restarts());
+    }
+
+    [Fact]
     public async Task HttpClientsReachTheStandIn()
     {
         var marker = "j26-" + Guid.NewGuid();
