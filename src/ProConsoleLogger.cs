@@ -137,15 +137,14 @@ public class ProConsoleLogger : ILogger
 
             logMessage = sdnn.TrimEnd('\n');
 
-            // These casts throw if a value's type differs from the one expected (Guid for the ids,
-            // string for CallerMethod).
+            // The ids are read from their text, so a value that is not a Guid gives Guid.Empty.
             HydraShared.Entities.Log log = new HydraShared.Entities.Log()
             {
                 DateTimeUtc = UtcNow,
-                CorrelationParentId = values.ContainsKey("CorrelationParentId") ? ((Guid)values["CorrelationParentId"]) : Guid.Empty,
-                CorrelationId = values.ContainsKey("CorrelationId") ? ((Guid)values["CorrelationId"]) : Guid.Empty,
-                Scene = values.ContainsKey("Scene") ? ((Guid)values["Scene"]) : Guid.Empty,
-                CallerMethod = values.ContainsKey("CallerMethod") ? ((string)values["CallerMethod"]) : "",
+                CorrelationParentId = values.ContainsKey("CorrelationParentId") && Guid.TryParse(values["CorrelationParentId"]?.ToString(), out var correlationParentId) ? correlationParentId : Guid.Empty,
+                CorrelationId = values.ContainsKey("CorrelationId") && Guid.TryParse(values["CorrelationId"]?.ToString(), out var correlationId) ? correlationId : Guid.Empty,
+                Scene = values.ContainsKey("Scene") && Guid.TryParse(values["Scene"]?.ToString(), out var scene) ? scene : Guid.Empty,
+                CallerMethod = values.ContainsKey("CallerMethod") ? values["CallerMethod"]?.ToString() : "",
                 LogLevel = logLevel.ToString(),
                 Message = logMessage,
                 Source = this._config.Source,

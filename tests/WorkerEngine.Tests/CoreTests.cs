@@ -32,6 +32,18 @@ public class CoreTests
     }
 
     [Fact]
+    public void CorrelationIdGivenAsTextIsLogged()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var config = new ProConsoleLoggerConfiguration { FilePath = folder, FileName = "engine.log" };
+        var logger = new ProConsoleLoggerProvider(config).CreateLogger("test");
+
+        logger.LogInformation("Job {CorrelationId} started", "job-7");
+
+        Assert.Contains("Job job-7 started", File.ReadAllText(Path.Combine(folder, "engine.log")));
+    }
+
+    [Fact]
     public void LogFileIsRotatedPastItsSize()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
