@@ -13,6 +13,7 @@ public static class HydraHttpStaticClient
     private static HttpClient _client2 = new HttpClient(new RetryHandler(new HttpClientHandler()));
     private static DateTime _lastUpdate = DateTime.MinValue;
     private static bool _first = true;
+    private static readonly object _swapLock = new();
 
     /// <summary>
     /// Static client that runs a new one every day
@@ -22,27 +23,32 @@ public static class HydraHttpStaticClient
     {
         try
         {
-            // A client is swapped only when more than 24 hours have passed since the last swap;
-            // the first call always swaps because _lastUpdate starts at MinValue.
-            if (_lastUpdate < DateTime.UtcNow.AddMinutes(-24 * 60))
+            // The swap and the read of the current client are done under one lock, so no thread
+            // disposes a client that another thread has just been handed.
+            lock (_swapLock)
             {
-                // Swaps alternate between the two fields, and _first records which one is current:
-                // true means _client1, false means _client2.
-                if (_first)
+                // A client is swapped only when more than 24 hours have passed since the last swap;
+                // the first call always swaps because _lastUpdate starts at MinValue.
+                if (_lastUpdate < DateTime.UtcNow.AddMinutes(-24 * 60))
                 {
-                    _client2.Dispose();
-                    _client2 = new(new RetryHandler(new HttpClientHandler()));
-                    _first = false;
+                    // Swaps alternate between the two fields, and _first records which one is current:
+                    // true means _client1, false means _client2.
+                    if (_first)
+                    {
+                        _client2.Dispose();
+                        _client2 = new(new RetryHandler(new HttpClientHandler()));
+                        _first = false;
+                        _lastUpdate = DateTime.UtcNow;
+                        return _client2;
+                    }
+                    _client1.Dispose();
+                    _client1 = new(new RetryHandler(new HttpClientHandler()));
+                    _first = true;
                     _lastUpdate = DateTime.UtcNow;
-                    return _client2;
+                    return _client1;
                 }
-                _client1.Dispose();
-                _client1 = new(new RetryHandler(new HttpClientHandler()));
-                _first = true;
-                _lastUpdate = DateTime.UtcNow;
-                return _client1;
+                return _first ? _client1 : _client2;
             }
-            return _first ? _client1 : _client2;
         }
         catch (Exception E)
         {

@@ -212,6 +212,22 @@ public class EngineServicesTests
         Assert.Equal(3, (await ReceivedAsync("license", p => ((string)p["query"]).Contains(marker))).Count);
     }
 
+    [Fact]
+    public void ConcurrentCallsAtTheDailySwapAreHandedClientsNotDisposed()
+    {
+        var lastUpdate = typeof(HydraHttpStaticClient).GetField("_lastUpdate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        for (var round = 0; round < 300; round++)
+        {
+            lastUpdate.SetValue(null, DateTime.MinValue);
+            using var start = new Barrier(4);
+            var clients = new HttpClient[4];
+            var threads = Enumerable.Range(0, 4).Select(i => new Thread(() => { start.SignalAndWait(); clients[i] = HydraHttpStaticClient.GetClient(); })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            foreach (var client in clients) client.CancelPendingRequests(); // throws once disposed
+        }
+    }
+
     private sealed class SendCounter(HttpMessageHandler inner) : DelegatingHandler(inner)
     {
         public int Sends;
