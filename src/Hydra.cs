@@ -442,12 +442,11 @@ public static class Hydra
                 var imgUrl = $"https://{url}/Download/HydraMessageLogo.png";
 
                 // Each part ends with a comma, so the block fits in front of the closing bracket
-                // in the body template. Lines are inserted without JSON escaping; a quote or
-                // backslash in a message breaks the card.
+                // in the body template. Lines are escaped for the JSON string they go into.
                 foreach (var m in messages)
                 {
                     message += _TeamsMessagePart
-                        .Replace("###message###", m);
+                        .Replace("###message###", System.Web.HttpUtility.JavaScriptStringEncode(m));
                 }
                 // Placeholders are replaced in this order. Text in tenant, header or messages that
                 // holds a later placeholder is replaced as well.
@@ -466,9 +465,9 @@ public static class Hydra
                 }
                 _TeamsLastMessageSent = DateTime.UtcNow;
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 var contentJson = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await client.PostAsync(Config.GlobalConfig.TeamsWebHook, contentJson);
+                using var response = await client.PostAsync(Config.GlobalConfig.TeamsWebHook, contentJson);
                 // A non-success status code is only logged, not treated as a failure.
                 _logger.LogInformation($"Teams message {header} send with return code: {response.StatusCode}");
 

@@ -76,6 +76,7 @@ public class ProConsoleLogger : ILogger
     static ConcurrentQueue<HydraShared.Entities.Log> _logQueueLa = new();
 
     static Task _logDataUpload = null;
+    static readonly object _logDataUploadLock = new();
 
     public ProConsoleLogger(string name, ProConsoleLoggerConfiguration config)
     {
@@ -152,10 +153,13 @@ public class ProConsoleLogger : ILogger
             };
 
             // Restarts the upload loop if it has never started or has faulted.
-            if (_logDataUpload == null || _logDataUpload.Status == TaskStatus.Faulted)
+            lock (_logDataUploadLock)
             {
-                _logDataUpload = Task.Factory.StartNew(() => LogsStoreAsync(this));
+                if (_logDataUpload == null || _logDataUpload.Status == TaskStatus.Faulted)
+                {
+                    _logDataUpload = Task.Run(() => LogsStoreAsync(this));
 
+                }
             }
 
             // Trace entries are never uploaded.
@@ -276,14 +280,14 @@ public class ProConsoleLogger : ILogger
         }
     }
     /// <summary>
-    /// Drains the whole queue every 3 seconds and posts it as one JSON batch. The task is not
-    /// awaited, so a failed post does not reach this catch block.
+    /// Drains the whole queue every 3 seconds and posts it as one JSON batch. Entries wait in the
+    /// queue until the Log Analytics engine is set.
     /// </summary>
-    static async void LogsStoreAsync(ILogger _logger)
+    static async Task LogsStoreAsync(ILogger _logger)
     {
         while (true)
         {
-            if (_logQueueLa.Count > 0)
+            if (_logQueueLa.Count > 0 && HydraShared.LogAnalyticsData.Engine != null)
             {
                 try
                 {
@@ -292,7 +296,7 @@ public class ProConsoleLogger : ILogger
                     {
                         poppedLogs.Add(logEntry);
                     }
-                    HydraShared.LogAnalyticsData.Engine?.PostDataAsync("Logs", Newtonsoft.Json.JsonConvert.SerializeObject(poppedLogs), nameof(HydraShared.Entities.Log.DateTimeUtc));
+                    await HydraShared.LogAnalyticsData.Engine.PostDataAsync("Logs", Newtonsoft.Json.JsonConvert.SerializeObject(poppedLogs), nameof(HydraShared.Entities.Log.DateTimeUtc));
                 }
                 catch (Exception ex)
                 {

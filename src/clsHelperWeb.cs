@@ -96,6 +96,7 @@ public class RetryHandler(HttpMessageHandler innerHandler) : DelegatingHandler(i
         {
             try
             {
+                response?.Dispose();
                 response = await base.SendAsync(request, cancellationToken);
                 // Any status below 408 is handed back at once, so 4xx codes such as 400, 401 and
                 // 404 are never retried; only 408 and higher are retried.

@@ -90,18 +90,18 @@ public static class Winget
             Console.WriteLine("Working with the SQLite DB");
             // Query the sources
             var connectionString = "Data Source='" + System.IO.Path.Combine(System.IO.Path.GetTempPath() + "\\msix-source", "Public", "index.db") + "';Version=3;";
-            var db = new SQLiteConnection
+            using var db = new SQLiteConnection
             {
                 ConnectionString = connectionString
             };
 
             await db.OpenAsync();
-            SQLiteCommand sqlite_cmd = db.CreateCommand();
+            using SQLiteCommand sqlite_cmd = db.CreateCommand();
             var apps = new WinGetAppType();
             // Reads each name paired with its id string; DISTINCT on the manifest (name, id) pairs
             // keeps one row per pair even when a package has many manifests.
             sqlite_cmd.CommandText = "SELECT name,id from (SELECT * FROM 'names' inner join  (SELECT DISTINCT name as nameId,id as manifestId FROM manifest) A on A.nameId=names.rowid inner join ids on ids.rowid=A.manifestId) order by name";
-            DbDataReader sqlite_datareader = await sqlite_cmd.ExecuteReaderAsync();
+            using DbDataReader sqlite_datareader = await sqlite_cmd.ExecuteReaderAsync();
             while (await sqlite_datareader.ReadAsync())
             {
                 var app = new WinGetAppType.App
