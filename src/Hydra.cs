@@ -442,12 +442,11 @@ public static class Hydra
                 var imgUrl = $"https://{url}/Download/HydraMessageLogo.png";
 
                 // Each part ends with a comma, so the block fits in front of the closing bracket
-                // in the body template. Lines are inserted without JSON escaping; a quote or
-                // backslash in a message breaks the card.
+                // in the body template. Lines are escaped for the JSON string they go into.
                 foreach (var m in messages)
                 {
                     message += _TeamsMessagePart
-                        .Replace("###message###", m);
+                        .Replace("###message###", System.Web.HttpUtility.JavaScriptStringEncode(m));
                 }
                 // Placeholders are replaced in this order. Text in tenant, header or messages that
                 // holds a later placeholder is replaced as well.
@@ -466,9 +465,9 @@ public static class Hydra
                 }
                 _TeamsLastMessageSent = DateTime.UtcNow;
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 var contentJson = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await client.PostAsync(Config.GlobalConfig.TeamsWebHook, contentJson);
+                using var response = await client.PostAsync(Config.GlobalConfig.TeamsWebHook, contentJson);
                 // A non-success status code is only logged, not treated as a failure.
                 _logger.LogInformation($"Teams message {header} send with return code: {response.StatusCode}");
 
@@ -654,8 +653,8 @@ public static class Hydra
             throw new Exception("Not running on an app service. Unable to modify the non-existing app service");
         }
 
-        // The client and _engineResourceId are built once and reused. On failure the field stays
-        // null, and the next call tries again.
+        // The client and _engineResourceId are built once and reused. On failure the field is
+        // set back to null, and the next call tries again.
         if (_engineArmClient != null)
         {
             return _engineArmClient;
@@ -712,8 +711,6 @@ public static class Hydra
 
             _engineArmClient = new ArmClient(azureServiceTokenProvider, default, clientOptions);
 
-            // A failure here leaves _engineArmClient set but _engineResourceId unset, and later
-            // calls return that cached client.
             var defaultSubscription = await _engineArmClient.GetDefaultSubscriptionAsync();
 
             // WEBSITE_OWNER_NAME has the form "subscription+…", and the part before '+' is the
@@ -737,6 +734,7 @@ public static class Hydra
         catch (Exception ex)
         {
             _logger.LogError(ex, "Cannot create ARM client for the engine: " + ex.Message);
+            _engineArmClient = null;
             // Callers treat null as "client not available" and do not get the exception.
             return null;
         }

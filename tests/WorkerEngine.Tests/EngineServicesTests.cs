@@ -179,6 +179,26 @@ public class EngineServicesTests
     }
 
     [Fact]
+    public async Task AppServiceRestartBuildsItsClientAgainAfterAFailedSetup()
+    {
+        await TestEngine.StartAsync();
+        CloudStandIn.UseAppServiceEnvironment();
+        foreach (var field in new[] { "_engineArmClient", "_engineResourceId" })
+            typeof(Hydra).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+        var site = $"/subscriptions/{CloudStandIn.Subscription}/resourceGroups/rg-hydra/providers/Microsoft.Web/sites/hydra-engine/restart";
+        async Task<int> Restarts() => (await ReceivedAsync("arm-post", p => string.Equals((string)p["resourcePath"], site, StringComparison.OrdinalIgnoreCase))).Count;
+        var restarts = await Restarts();
+
+        Environment.SetEnvironmentVariable("AzureAd:Cloud", "AzureChinaCloud"); // not served here: the subscription lookup fails
+        try { await Hydra.AppServiceRestart(); }
+        finally { Environment.SetEnvironmentVariable("AzureAd:Cloud", null); }
+        Assert.Equal(restarts, await Restarts());
+
+        Assert.True(await Hydra.AppServiceRestart());
+        Assert.Equal(restarts + 1, await Restarts());
+    }
+
+    [Fact]
     public async Task HttpClientsReachTheStandIn()
     {
         var marker = "j26-" + Guid.NewGuid();
@@ -190,6 +210,22 @@ public class EngineServicesTests
             Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(url)).StatusCode);
 
         Assert.Equal(3, (await ReceivedAsync("license", p => ((string)p["query"]).Contains(marker))).Count);
+    }
+
+    [Fact]
+    public void ConcurrentCallsAtTheDailySwapAreHandedClientsNotDisposed()
+    {
+        var lastUpdate = typeof(HydraHttpStaticClient).GetField("_lastUpdate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        for (var round = 0; round < 300; round++)
+        {
+            lastUpdate.SetValue(null, DateTime.MinValue);
+            using var start = new Barrier(4);
+            var clients = new HttpClient[4];
+            var threads = Enumerable.Range(0, 4).Select(i => new Thread(() => { start.SignalAndWait(); clients[i] = HydraHttpStaticClient.GetClient(); })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            foreach (var client in clients) client.CancelPendingRequests(); // throws once disposed
+        }
     }
 
     private sealed class SendCounter(HttpMessageHandler inner) : DelegatingHandler(inner)
