@@ -39,7 +39,7 @@ public static class Services
         return o;
     }
 
-    /// <summary>{vault}.vault.azure.net: 401 challenge without a token; GET/PUT /secrets/{name}[/{version}], GET /secrets/{name}/versions.</summary>
+    /// <summary>{vault}.vault.azure.net: 401 challenge without a token; GET/PUT /secrets/{name}[/{version}], GET /secrets/{name}/versions; a seeded "deleted" secret is soft-deleted.</summary>
     public static async Task KeyVault(HttpContext ctx)
     {
         var host = ctx.Request.Host.Host.ToLowerInvariant();
@@ -57,11 +57,15 @@ public static class Services
         {
             List<JsonObject> vs = null;
             Vaults.GetValueOrDefault(host.Split('.')[0])?.TryGetValue(name, out vs);
+            // A secret whose newest version is seeded with "deleted": true is soft-deleted: reads find nothing, writes conflict.
+            var deleted = vs?.LastOrDefault()?["deleted"]?.GetValue<bool>() == true;
+            if (deleted && req == null) vs = null;
             var nf = new R(404, Error("SecretNotFound", $"A secret with (name/id) {string.Join("/", seg.Skip(1))} was not found in this key vault."));
             if (seg.Length < 2 || !Eq(seg[0], "secrets")) r = new(400, Error("BadParameter", "The request URI is not valid."));
             else if (req != null && seg.Length == 2)
             {
                 if (req["value"] == null) r = new(400, Error("BadParameter", "Property value is required."));
+                else if (deleted) r = new(409, Error("Conflict", $"Secret {name} is currently in a deleted but recoverable state, and its name cannot be reused; in this state, the secret can only be recovered or purged."));
                 else
                 {
                     var s = AddSecret(host.Split('.')[0], name, new JsonObject { ["value"] = Str(req, "value"), ["tags"] = req["tags"]?.DeepClone(), ["attributes"] = req["attributes"]?.DeepClone() });

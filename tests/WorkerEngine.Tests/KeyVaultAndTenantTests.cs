@@ -98,6 +98,12 @@ public class KeyVaultAndTenantTests
             Assert.Equal(18456, Assert.Throws<SqlException>(() => new SqlConnection(good).Open()).Number);
             new SqlConnection(main).Open();
             new SqlConnection(native).Open();
+
+            // The second vault write fails (the native secret is soft-deleted): password and main string both stay old.
+            await SeedSecretsAsync(new() { ["Hydra-DbConnectionString-Native"] = new { value = native, deleted = true } });
+            Assert.NotNull(await Repository.EstablishSqlPassword());
+            Assert.Equal(main, (await Vault.GetSecretAsync("Hydra-DbConnectionString")).Value.Value);
+            new SqlConnection(main).Open();
         }
         finally
         {
