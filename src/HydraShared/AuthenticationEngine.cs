@@ -336,7 +336,6 @@ public static class AuthenticationEngine
         {
             _graphServiceClient = null;
             _graphServiceClientValidTo = DateTime.MinValue;
-            _resApplicationCertificates = new X509Certificate2[5];
             _AadClientCreds = null;
             _AadClientCertCreds = null;
             _ResClientCreds = new Azure.Identity.ClientSecretCredential?[5];

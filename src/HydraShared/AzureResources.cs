@@ -292,7 +292,7 @@ namespace HydraShared
                         if (shareResourceIds != null)
                         {
                             // When shareResourceIds is given, usage is fetched only for matching
-                            // shares. The full share list is still returned and cached.
+                            // shares. The full share list is still returned, but not cached.
                             if (!shareResourceIds.Any(n => String.Equals(n, share.Id, StringComparison.InvariantCultureIgnoreCase))) continue;
                         }
 
@@ -309,7 +309,7 @@ namespace HydraShared
                         share.Properties.ShareUsageBytes = shareDetail.Properties.ShareUsageBytes;
                     }
 
-                    if (shares != null)
+                    if (shares != null && shareResourceIds == null)
                     {
                         if (cachedValue != null)
                         {
@@ -357,7 +357,7 @@ namespace HydraShared
                     var fileShareEndpoint = storageAccount.Value.Data.PrimaryEndpoints.FileUri;
                     // The marker from the previous page goes into both the URL and the canonical
                     // resource. The first call sends an empty marker.
-                    var requestUri = new Uri($"{fileShareEndpoint}{share}?comp=listhandles&marker={marker}");
+                    var requestUri = new Uri($"{fileShareEndpoint}{share}?comp=listhandles&marker={Uri.EscapeDataString(marker)}");
 
                     AzureFilesHandler? handlers = null;
 
@@ -449,7 +449,7 @@ namespace HydraShared
                     var fileShareEndpoint = storageAccount.Value.Data.PrimaryEndpoints.FileUri;
                     // Each handle is closed at its own file path, with the handle id sent in a
                     // header.
-                    var requestUri = new Uri($"{fileShareEndpoint}{share}/{handle.Path}?comp=forceclosehandles");
+                    var requestUri = new Uri($"{fileShareEndpoint}{share}/{string.Join("/", handle.Path.Split('/').Select(Uri.EscapeDataString))}?comp=forceclosehandles");
 
                     byte[]? requestBody = null;
 
@@ -504,13 +504,13 @@ namespace HydraShared
             ConcurrentBag<AzResStorageAccountShareUsage> storageAccountUsages = new ConcurrentBag<AzResStorageAccountShareUsage>();
 
             List<Task> tasks = new List<Task>();
-            List<Task> tasksSA = new List<Task>();
             foreach (var auth in AuthenticationEngine.AuthenticationScenes!)
             {
                 if (allScenes || listOfScenes.Contains(auth.Id))
                 {
                     var task = Task.Run(async () =>
                     {
+                        List<Task> tasksSA = new List<Task>();
                         //Get share sizes and add it to AzResStorageAccountUsage
                         ResourceGraphClass resourceGraph = new ResourceGraphClass(auth, _logger);
                         List<GeneralResourceClassSimple>? saList = await resourceGraph.GetStorageAccountInfo(null);
@@ -547,8 +547,6 @@ namespace HydraShared
                             }
                         }
 
-                        // tasksSA is shared by every scene task. List<Task> is not synchronized,
-                        // so concurrent Add calls from several scenes race on it.
                         Task.WaitAll(tasksSA.ToArray());
                     });
 
@@ -1266,13 +1264,12 @@ namespace HydraShared
                     }
                     var quotaCoreCoresAvailable = quotaCore.Limit - quotaCore.CurrentValue;
                     // Hosts that fit in the free cores, truncated. For example, 10 free cores with
-                    // 4-core VMs gives 2. Math.Abs turns a negative free count (usage above the
-                    // limit) into a positive number.
-                    var quotaFamilyHostAvailable = Math.Abs((int)(quotaFamilyCoresAvailable / sku.Cores));
+                    // 4-core VMs gives 2. A negative free count (usage above the limit) gives 0.
+                    var quotaFamilyHostAvailable = Math.Max((int)(quotaFamilyCoresAvailable / sku.Cores), 0);
                     // Cores missing for the whole rollout, never negative. For example, 3 hosts ×
                     // 4 cores − 10 free gives 2.
                     int quotaFamilyCoresAreMissing = Math.Max(((countOfHosts * sku.Cores) - quotaFamilyCoresAvailable), 0);
-                    var quotaCoreHostAvailable = Math.Abs((int)(quotaCoreCoresAvailable / sku.Cores));
+                    var quotaCoreHostAvailable = Math.Max((int)(quotaCoreCoresAvailable / sku.Cores), 0);
                     int quotaCoreCoresAreMissing = Math.Max(((countOfHosts * sku.Cores) - quotaCoreCoresAvailable), 0);
                     int directRollout = Math.Min(quotaFamilyHostAvailable, quotaCoreHostAvailable);
                     var requestIdFamily = "";

@@ -384,7 +384,7 @@ namespace HydraShared
             tableName = PrepareTableName(tableName);
             try
             {
-                if(_logIngestClient == null) _logIngestClient = new LogsIngestionClient(new Uri(_logIngestEp), _credentials);
+                if(_logIngestClient == null && _logIngestEp != null) _logIngestClient = new LogsIngestionClient(new Uri(_logIngestEp), _credentials);
 
                 if (useOldNamingSchema)
                 {
@@ -587,7 +587,7 @@ namespace HydraShared
         public async Task<bool> DcrStreamExist(string tableName)
         {
             tableName = PrepareTableName(tableName);
-            if (_laResource == null || !_laResource.Value.HasData)
+            if (_dcrResource == null || !_dcrResource.Value.HasData)
             {
                 LogInfo(tableName + ": Cannot validate if a data stream exist without having access to the DCR");
                 return false;
@@ -750,8 +750,8 @@ namespace HydraShared
                 // Create an instance of the class
                 var classInstance = Activator.CreateInstance(type);
 
-                // Set all properties to a default value
-                foreach (var property in type.GetProperties())
+                // Set all writable properties to a default value
+                foreach (var property in type.GetProperties().Where(p => p.CanWrite))
                 {
                     // Check if the property is a List<>
                     if (property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
@@ -774,10 +774,11 @@ namespace HydraShared
                     else if (property.PropertyType.IsClass)
                     {
                         var value = property.GetValue(classInstance);
-                        if (value == null)
+                        // A class without a parameterless constructor stays null
+                        if (value == null && (property.PropertyType.IsArray || property.PropertyType.GetConstructor(Type.EmptyTypes) != null))
                         {
-                            // Create an instance of the property value
-                            var propertyInstance = Activator.CreateInstance(property.PropertyType);
+                            // Create an instance of the property value, an empty one for an array
+                            var propertyInstance = property.PropertyType.IsArray ? Array.CreateInstance(property.PropertyType.GetElementType(), 0) : Activator.CreateInstance(property.PropertyType);
 
                             // Set the property value to the created instance
                             property.SetValue(classInstance, propertyInstance);
@@ -1023,7 +1024,7 @@ namespace HydraShared
                 else if (forceUpdateOfLogAnalyticsSchema == true)
                 {
                     // The old flow is found by its output stream.
-                    _dcrResource.Value.Data.DataFlows.Remove(_dcrResource.Value.Data.DataFlows.FirstOrDefault(n => n.OutputStream.Equals("Custom-" + name, StringComparison.CurrentCultureIgnoreCase)));
+                    _dcrResource.Value.Data.DataFlows.Remove(_dcrResource.Value.Data.DataFlows.FirstOrDefault(n => string.Equals(n.OutputStream, "Custom-" + name, StringComparison.CurrentCultureIgnoreCase)));
                     _dcrResource.Value.Data.DataFlows.Add(dataFlow);
                 }
 
@@ -1300,7 +1301,7 @@ namespace HydraShared
                         result[newKey + "_t"] = val;
                     }
                     // Non-generic subclasses are flattened recursively, using the property name as prefix
-                    else if (type.IsClass && !type.IsGenericType)
+                    else if (type.IsClass && !type.IsGenericType && !type.IsArray)
                     {
                         dynamic subObject = FlattenObject(val, newKey + "_");
 
@@ -1309,8 +1310,8 @@ namespace HydraShared
                             result[subProp.Key] = subProp.Value;
                         }
                     }
-                    // Is a generic type -> Transform it to a string, no matter what sub types are in it
-                    else if (type.IsClass && type.IsGenericType)
+                    // Is a generic type or an array -> Transform it to a string, no matter what sub types are in it
+                    else if (type.IsClass && (type.IsGenericType || type.IsArray))
                     {
                         newKey += "_s";
                         result[newKey] = val;
@@ -1392,7 +1393,7 @@ namespace HydraShared
                         result[newKey + "_t"] = valType;
                     }
                     // Non-generic subclasses are resolved recursively, using the property name as prefix
-                    else if (valType.IsClass && !valType.IsGenericType)
+                    else if (valType.IsClass && !valType.IsGenericType && !valType.IsArray)
                     {
                         var subObject = TransformedNameTypeList(val, newKey + "_");
 
@@ -1401,8 +1402,8 @@ namespace HydraShared
                             result[subProp.Key] = subProp.Value;
                         }
                     }
-                    // Is a generic type -> Transform it to a string, no matter what sub types are in it
-                    else if (valType.IsClass && valType.IsGenericType)
+                    // Is a generic type or an array -> Transform it to a string, no matter what sub types are in it
+                    else if (valType.IsClass && (valType.IsGenericType || valType.IsArray))
                     {
                         newKey += "_s";
                         result[newKey] = valType;
@@ -1450,14 +1451,10 @@ namespace HydraShared
             typeof(DateTime), typeof(DateTimeOffset), typeof(TimeSpan)
         };
 
-        /// <summary>
-        /// Contains ulong and uint, so they map to Int columns because the int check runs before
-        /// the long check.
-        /// </summary>
         private static readonly HashSet<Type> IntTypes = new HashSet<Type>
         {
             typeof(byte), typeof(sbyte), typeof(short), typeof(ushort),
-            typeof(int), typeof(uint), typeof(ushort), typeof(uint), typeof(ulong)
+            typeof(int), typeof(ushort)
         };
 
         private static readonly HashSet<Type> RealTypes = new HashSet<Type>
@@ -1466,7 +1463,7 @@ namespace HydraShared
         };
         private static readonly HashSet<Type> LongTypes = new HashSet<Type>
         {
-            typeof(long), typeof(ulong)
+            typeof(long), typeof(uint), typeof(ulong)
         };
 
         private static readonly HashSet<Type> BoolTypes = new HashSet<Type>

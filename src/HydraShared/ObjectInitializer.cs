@@ -40,9 +40,10 @@ namespace HydraShared
                         prop.SetValue(obj, Activator.CreateInstance(listType));
                     }
                     // 类类型，新建对象
-                    else if (type.IsClass && type != typeof(string))
+                    // An array starts empty; a class without a parameterless constructor stays null.
+                    else if (type.IsClass && type != typeof(string) && (type.IsArray || type.GetConstructor(Type.EmptyTypes) != null))
                     {
-                        var instance = Activator.CreateInstance(type);
+                        var instance = type.IsArray ? Array.CreateInstance(type.GetElementType()!, 0) : Activator.CreateInstance(type);
                         typeof(ObjectInitializer).GetMethod(nameof(InitializeIfNull)).MakeGenericMethod(type).Invoke(null, new[] { instance });
                         prop.SetValue(obj, instance);
                     }

@@ -178,6 +178,7 @@ namespace HydraShared
 
 
                     var response = await HydraHttpStaticClient.GetClient().SendAsync(request, HttpCompletionOption.ResponseHeadersRead, Config.DefaultCancelationtoken);
+                    response.EnsureSuccessStatusCode();
 
                     var responseString = await response.Content.ReadAsStringAsync();
                     

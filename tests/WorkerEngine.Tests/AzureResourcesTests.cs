@@ -81,7 +81,7 @@ public class AzureResourcesTests : IAsyncLifetime
         var (shareA, shareB) = (Account + "/fileServices/default/shares/" + name + "a", Account + "/fileServices/default/shares/" + name + "b");
         await CloudStandIn.SeedAsync(new
         {
-            resources = new object[] { new { id = shareA, properties = new { shareQuota = 100, shareUsageBytes = 32212254720L } }, new { id = shareB, properties = new { shareQuota = 10 } } },
+            resources = new object[] { new { id = shareA, properties = new { shareQuota = 100, shareUsageBytes = 32212254720L } }, new { id = shareB, properties = new { shareQuota = 10, shareUsageBytes = 5368709120L } } },
             fileHandles = new Dictionary<string, object[]>
             {
                 ["hydrastorage01/" + name + "a"] = new object[]
@@ -114,7 +114,8 @@ public class AzureResourcesTests : IAsyncLifetime
         var usages = await AzureResources.GetStorageAccountShareUsagesAsync(new List<Guid>(), null, true, true, log);
         var usageA = usages.Single(u => u.ResourceId == shareA);
         Assert.Equal((SceneId, "ARM tests", "hydrastorage01", 100L, 30L, true), (usageA.Scene, usageA.SceneName, usageA.Name, usageA.QuotaGb, usageA.UsageGb, usageA.Warning));
-        Assert.False(usages.Single(u => u.ResourceId == shareB).Warning);
+        // The earlier call fetched the usage of share A alone; share B's usage is fetched now.
+        Assert.Equal((false, 5L), (usages.Single(u => u.ResourceId == shareB).Warning, usages.Single(u => u.ResourceId == shareB).UsageGb));
     }
 
     [Fact]

@@ -250,6 +250,10 @@ public class KeyVaultAndTenantTests
         await scene.GetResourceAuthenticationAsync(message);
         Assert.Equal(app, AppIdOfToken(message));
         (await new HttpClient().SendAsync(message)).EnsureSuccessStatusCode();
+
+        // After the tokens are reset the app still signs in with its certificate.
+        scene.ResetAccessTokens();
+        await scene.GetResourceAuthenticationAsync(new HttpRequestMessage(HttpMethod.Get, "https://management.azure.com/subscriptions?api-version=2022-12-01"));
     }
 
     [Fact]

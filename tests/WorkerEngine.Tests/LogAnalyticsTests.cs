@@ -42,6 +42,14 @@ public class LogAnalyticsTests
         public string Note { get; set; }
     }
 
+    public class Listed
+    {
+        public Uri Link { get; set; }
+        public string[] Hosts { get; set; }
+        public string Message { get; set; }
+        public string Kind { get; } = "listed";
+    }
+
     private static async Task<JObject> WaitForAsync(string kind, Func<JObject, bool> match, int seconds = 20)
     {
         for (var until = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(500))
@@ -251,5 +259,39 @@ public class LogAnalyticsTests
         Assert.Contains(declared, c => (string)c["name"] == "Inner_Note_s" && (string)c["type"] == "string");
 
         Assert.False(await NewEngine(Rg + "/providers/Microsoft.Insights/dataCollectionRules/none").InitializeEngineResourceAccess());
+    }
+
+    /// <summary>The seeded rule and workspace, reached by a new engine.</summary>
+    private static async Task<LogAnalyticsEngineModern> ReadyEngineAsync()
+    {
+        CloudStandIn.UseAppServiceEnvironment();
+        await SeedModernAsync();
+        var engine = NewEngine(dce: Dce);
+        Assert.True(await engine.InitializeEngineResourceAccess());
+        return engine;
+    }
+
+    private static async Task<JToken> DeclaredColumnsAsync(string stream) =>
+        (await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], Dcr, StringComparison.OrdinalIgnoreCase))["body"]["properties"]["streamDeclarations"][stream]["columns"];
+
+    [Fact]
+    public async Task OldNamingTakesAnArrayAsOneColumnInTheTableAndTheRow()
+    {
+        var engine = await ReadyEngineAsync();
+        Assert.True(await engine.CreateOrUpdateTableAsync("Listed", "Listed rows", new Listed(), useOldNamingSchema: true));
+        var declared = await DeclaredColumnsAsync("Custom-Listed_CL");
+
+        Assert.True(await engine.UploadDataAsync("Listed", new Listed { Message = "listed " + Run, Hosts = new[] { "h1", "h2" } }, useOldNamingSchema: true));
+        var row = (JObject)(await WaitForAsync("ingestion", r => HasRow(r, "Message_s", "listed " + Run), 5))["rows"][0];
+        Assert.Equal(new[] { "h1", "h2" }, row["Hosts_s"].Select(h => (string)h));
+        Assert.Equal(declared.Select(c => (string)c["name"]).Order(), row.Properties().Select(p => p.Name).Order());
+    }
+
+    [Fact]
+    public async Task TableFromATypeNameWithAGetterOnlyAnArrayAndAClassWithoutParameterlessConstructor()
+    {
+        var engine = await ReadyEngineAsync();
+        Assert.True(await engine.CreateOrUpdateTableAsync("Typed", "Typed rows", typeof(Listed).AssemblyQualifiedName, useOldNamingSchema: true));
+        Assert.Equal(new[] { "Hosts_s", "Kind_s", "Link", "Message_s" }, (await DeclaredColumnsAsync("Custom-Typed_CL")).Select(c => (string)c["name"]).Order());
     }
 }

@@ -55,6 +55,13 @@ public class ResourceGraphTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task QueryTheServiceRefusesGivesNullNotAnEmptyList()
+    {
+        var auth = await AzureResourcesTests.SceneAsync();
+        Assert.Null(await new ResourceGraphClass(auth, TestEngine.Logger).QueryResourceGraph<GeneralResourceClassSimple>("Resources | nosuchoperator"));
+    }
+
+    [Fact]
     public async Task WorkspaceAndItsSharedKeys()
     {
         var auth = await AzureResourcesTests.SceneAsync();
