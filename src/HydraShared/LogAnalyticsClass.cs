@@ -121,7 +121,7 @@ namespace HydraShared
                     "?api-version=" + _apiVersion);
 
                 await _auth.GetResourceAuthenticationAsync(requestKeys, _correlation);
-                var response = await HydraHttpStaticClient.GetClient().SendAsync(requestKeys, HttpCompletionOption.ResponseHeadersRead, Config.DefaultCancelationtoken);
+                using var response = await HydraHttpStaticClient.GetClient().SendAsync(requestKeys, HttpCompletionOption.ResponseHeadersRead, Config.DefaultCancelationtoken);
 
                 var responseTextKeys = await response.Content.ReadAsStringAsync();
                 var returnObjKeys = JsonConvert.DeserializeObject<LogAnalyticsClass>(responseTextKeys);
@@ -141,7 +141,7 @@ namespace HydraShared
                 // Authentication is attached just before sending, so the token is fresh even if
                 // the keys call took a long time.
                 await _auth.GetResourceAuthenticationAsync(requestWorkspace, _correlation);
-                var responseWorkspace = await HydraHttpStaticClient.GetClient().SendAsync(requestWorkspace, HttpCompletionOption.ResponseHeadersRead, Config.DefaultCancelationtoken);
+                using var responseWorkspace = await HydraHttpStaticClient.GetClient().SendAsync(requestWorkspace, HttpCompletionOption.ResponseHeadersRead, Config.DefaultCancelationtoken);
 
                 var responseTextWorkspace = await responseWorkspace.Content.ReadAsStringAsync();
 

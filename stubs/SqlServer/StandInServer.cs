@@ -218,15 +218,18 @@ namespace SqlServerStandIn
         static object Scalar(SqliteConnection c, string sql, params object[] args) { using var cmd = Cmd(c, sql, args); return cmd.ExecuteScalar(); }
     }
 
-    /// <summary>Per context: login check on each open, connection set-up, T-SQL rewriting of every command.</summary>
+    /// <summary>Per context: login check on the first open, connection set-up, T-SQL rewriting of every command.</summary>
     internal sealed class StandInInterceptor : IDbConnectionInterceptor, IDbCommandInterceptor
     {
         readonly SqlConnectionStringBuilder _login; readonly string _token;
+        bool _opened;
         public StandInInterceptor(SqlConnectionStringBuilder login, string token) { _login = login; _token = token; }
 
         public InterceptionResult ConnectionOpening(DbConnection connection, ConnectionEventData eventData, InterceptionResult result)
         {
-            if (_login != null) StandInServer.Authenticate(_login, _token);
+            // Reopened, the context takes its pooled session back, which ALTER LOGIN does not end, as on SQL Server.
+            if (_login != null && !_opened) StandInServer.Authenticate(_login, _token);
+            _opened = true;
             return result;
         }
         public ValueTask<InterceptionResult> ConnectionOpeningAsync(DbConnection connection, ConnectionEventData eventData, InterceptionResult result, CancellationToken cancellationToken = default)
