@@ -171,13 +171,26 @@ public class LogAnalyticsTests
 
     private static LogAnalyticsEngineModern NewEngine(string dcr = null, string dce = null) => new(dcr ?? Dcr, Ws, dce, new ManagedIdentityCredential());
 
-    [Fact]
-    public async Task TableStreamAndFlowAreCreatedAndRowsUploaded()
+    /// <summary>The seeded rule and workspace, reached by a new engine.</summary>
+    private static async Task<LogAnalyticsEngineModern> ReadyEngineAsync()
     {
         CloudStandIn.UseAppServiceEnvironment();
         await SeedModernAsync();
         var engine = NewEngine(dce: Dce);
         Assert.True(await engine.InitializeEngineResourceAccess());
+        return engine;
+    }
+
+    /// <summary>The rule (default: the seeded one) as last written to the stand-in.</summary>
+    private static async Task<JObject> StoredRuleAsync(string rule = null) =>
+        (JObject)(await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], rule ?? Dcr, StringComparison.OrdinalIgnoreCase))["body"]["properties"];
+
+    private static async Task<JToken> DeclaredColumnsAsync(string stream, string rule = null) => (await StoredRuleAsync(rule))["streamDeclarations"][stream]["columns"];
+
+    [Fact]
+    public async Task TableStreamAndFlowAreCreatedAndRowsUploaded()
+    {
+        var engine = await ReadyEngineAsync();
         Assert.True(engine.IsDcrAvailable() && engine.IsLaAvailable());
         Assert.False(await engine.LogAnalyticsTableExist("Sample"));
         Assert.False(await engine.DcrStreamExist("Sample"));
@@ -194,7 +207,7 @@ public class LogAnalyticsTests
         Assert.True(await fresh.DcrStreamExist("Sample_CL"));
         // A second run with a fresh engine finds the destination and stream again and leaves one of each.
         Assert.True(await fresh.CreateOrUpdateTableAsync("Sample", "Sample rows [v3]", new Sample(), forceUpdateOfLogAnalyticsSchema: true));
-        var rule = (JObject)(await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], Dcr, StringComparison.OrdinalIgnoreCase))["body"]["properties"];
+        var rule = await StoredRuleAsync();
         Assert.Single(rule["destinations"]["logAnalytics"]);
         Assert.Equal(new[] { "Microsoft-Event", "Custom-Sample_CL" }, rule["dataFlows"].Select(f => (string)f["outputStream"]));
         Assert.Equal("source|extend Ref=toguid(Ref)", (string)rule["dataFlows"][1]["transformKql"]);
@@ -250,7 +263,7 @@ public class LogAnalyticsTests
         Assert.True(await viaRule.InitializeEngineResourceAccess());
         // The old naming: the flattened keys of an uploaded row are the columns declared from the sample.
         Assert.True(await viaRule.CreateOrUpdateTableAsync("Direct", "Direct rows", new Sample(), useOldNamingSchema: true));
-        var declared = (await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], direct, StringComparison.OrdinalIgnoreCase))["body"]["properties"]["streamDeclarations"]["Custom-Direct_CL"]["columns"];
+        var declared = await DeclaredColumnsAsync("Custom-Direct_CL", direct);
         Assert.True(await viaRule.UploadDataAsync("Direct", new Sample { Message = "direct " + Run, Tags = new() { "x" }, Inner = new() { Note = "n" } }, useOldNamingSchema: true));
         var got = await WaitForAsync("ingestion", r => HasRow(r, "Message_s", "direct " + Run), 5);
         Assert.Equal(declared.Select(c => (string)c["name"]).Order(), ((JObject)got["rows"][0]).Properties().Select(p => p.Name).Order());
@@ -260,19 +273,6 @@ public class LogAnalyticsTests
 
         Assert.False(await NewEngine(Rg + "/providers/Microsoft.Insights/dataCollectionRules/none").InitializeEngineResourceAccess());
     }
-
-    /// <summary>The seeded rule and workspace, reached by a new engine.</summary>
-    private static async Task<LogAnalyticsEngineModern> ReadyEngineAsync()
-    {
-        CloudStandIn.UseAppServiceEnvironment();
-        await SeedModernAsync();
-        var engine = NewEngine(dce: Dce);
-        Assert.True(await engine.InitializeEngineResourceAccess());
-        return engine;
-    }
-
-    private static async Task<JToken> DeclaredColumnsAsync(string stream) =>
-        (await CloudStandIn.ReceivedAsync("arm-write")).Last(r => string.Equals((string)r["resourcePath"], Dcr, StringComparison.OrdinalIgnoreCase))["body"]["properties"]["streamDeclarations"][stream]["columns"];
 
     [Fact]
     public async Task OldNamingTakesAnArrayAsOneColumnInTheTableAndTheRow()
