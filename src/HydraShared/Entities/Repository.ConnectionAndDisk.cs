@@ -214,10 +214,10 @@ namespace HydraShared.Entities
                     }
                     catch { }
 
-                    oldIndex = null;
+                    string oldPassword = null;
                     try
                     {
-                        oldIndex = builder["Password"] as string;
+                        oldPassword = builder["Password"] as string;
                     }
                     catch { }
 
@@ -268,10 +268,10 @@ namespace HydraShared.Entities
                             // so a name such as "a]b" becomes "[a]]b]".
                             string loginName = (dbUserName ?? "dbadmin").Replace("]", "]]");
                             // sqlA sets the login's password to the value already in
-                            // masterDbConnectionString (held in oldIndex here), so running it
+                            // masterDbConnectionString (held in oldPassword here), so running it
                             // changes nothing but shows that this login may use ALTER LOGIN before
                             // any new secret is stored.
-                            string sqlA = $"ALTER LOGIN [{loginName}] WITH PASSWORD = '{oldIndex?.Replace("'", "''")}';";
+                            string sqlA = $"ALTER LOGIN [{loginName}] WITH PASSWORD = '{oldPassword?.Replace("'", "''")}';";
                             // Doubling single quotes keeps the password inside the SQL string
                             // literal. GenerateSecurePassword never emits a quote, so this only
                             // matters for other input.
@@ -491,8 +491,8 @@ namespace HydraShared.Entities
                 UseMsi = true;
                 _connectionString = res.Item2;
             }
-            await using RepositoryContext _dbc = new RepositoryContext();
-            await _dbc.InitializeAsync(_connectionString, _logger, true);
+            await using RepositoryContext dbc = new RepositoryContext();
+            await dbc.InitializeAsync(_connectionString, _logger, true);
         }
 
 
@@ -578,7 +578,7 @@ namespace HydraShared.Entities
         /// Writes to "&lt;path&gt;.A" first, then replaces the target, so a reader never sees a
         /// half-written main file. Between the delete and the move, only the ".A" file exists.
         /// </summary>
-        static async Task<bool> WriteListToDisk(string filePath, byte[] obj)
+        static async Task<bool> WriteListToDisk(string filePath, byte[] content)
         {
             try
             {
@@ -590,7 +590,6 @@ namespace HydraShared.Entities
                 // true.
                 if (Hydra.AppIsTerminating == false)
                 {
-                    var content = obj;
                     // Write the byte array to the file
                     await File.WriteAllBytesAsync(filePath + ".A", content);
 
@@ -614,7 +613,7 @@ namespace HydraShared.Entities
         /// Text version of the writer above, with the same temp file, replace order and termination
         /// rule.
         /// </summary>
-        static async Task<bool> WriteListToDisk(string filePath, string obj)
+        static async Task<bool> WriteListToDisk(string filePath, string content)
         {
             try
             {
@@ -624,7 +623,6 @@ namespace HydraShared.Entities
                 }
                 if (Hydra.AppIsTerminating == false)
                 {
-                    var content = obj;
                     // Write the text to the file
                     await File.WriteAllTextAsync(filePath + ".A", content);
 
