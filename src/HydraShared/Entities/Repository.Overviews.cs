@@ -22,13 +22,13 @@ namespace HydraShared.Entities
 		/// </summary>
 		public static async Task<List<HostPoolOverview>> GetAllAsHostPoolOverviewsAsync()
 		{
-			var scenes = new List<HostPoolOverview>();
+			var overviews = new List<HostPoolOverview>();
 			await using var ctx = new RepositoryContext();
 			await ctx.InitializeAsync(Repository._connectionString, _logger, false);
 			// Pools count as current only if changed within twice
 			// Config.ShowOnlyUpdatedInTheLastSeconds; with 300 that is the last 600 seconds. Pools
 			// of disabled scenes or with Exist false are left out.
-			var t = await ctx.Scenes.Where(scene => scene.Enabled)
+			var rows = await ctx.Scenes.Where(scene => scene.Enabled)
 				.Join(ctx.HostPools, scene => scene.Id, hostPool => hostPool.Scene, (scene, hostPool) => new {
 					scene,
 					hostPool
@@ -36,36 +36,36 @@ namespace HydraShared.Entities
 				.Where(h=>h.hostPool.Exist && h.hostPool.ChangedUtc.AddSeconds(Config.ShowOnlyUpdatedInTheLastSeconds*2)>DateTime.UtcNow)
 				.Select(h=>new{h.scene,h.hostPool}).ToListAsync();
 
-			if (t.Any())
+			if (rows.Any())
 			{
-				foreach (var x in t)
+				foreach (var row in rows)
 				{
 
-					var scenePop = new HostPoolOverview
+					var overview = new HostPoolOverview
 					{
-						Id = x.hostPool.Id,
-						Scene = x.hostPool.Scene,
-						ResourceId = x.hostPool.ResourceId,
-						ChangedUtc = x.hostPool.ChangedUtc,
+						Id = row.hostPool.Id,
+						Scene = row.hostPool.Scene,
+						ResourceId = row.hostPool.ResourceId,
+						ChangedUtc = row.hostPool.ChangedUtc,
 						HostPoolHistoryAndStatistic = JsonConvert.DeserializeObject<HostPoolHistoryList>(
-							x.hostPool.LastStatistic ?? "{}"),
-						SubscriptionId = Az.GetSubscriptionFromId(x.hostPool.ResourceId),
-						ResourceGroupName = Az.GetResourceGroupFromId(x.hostPool.ResourceId),
-						V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(x.hostPool.Resource ?? "{}"),
-						SceneDisplayName = x.scene.DisplayName
+							row.hostPool.LastStatistic ?? "{}"),
+						SubscriptionId = Az.GetSubscriptionFromId(row.hostPool.ResourceId),
+						ResourceGroupName = Az.GetResourceGroupFromId(row.hostPool.ResourceId),
+						V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(row.hostPool.Resource ?? "{}"),
+						SceneDisplayName = row.scene.DisplayName
 					};
 					// Registration details are cleared before the overview leaves this class so
 					// they never reach the GUI.
-					if(scenePop?.V2HostPool?.Properties?.RegistrationInfo!=null) scenePop.V2HostPool.Properties.RegistrationInfo = null;
+					if(overview?.V2HostPool?.Properties?.RegistrationInfo!=null) overview.V2HostPool.Properties.RegistrationInfo = null;
 
-					scenes.Add(scenePop);
+					overviews.Add(overview);
 
 
 
 				}
 			}
 
-			return scenes;
+			return overviews;
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace HydraShared.Entities
 			var result = new HostPoolOverview();
 			await using var ctx = new RepositoryContext();
 			await ctx.InitializeAsync(Repository._connectionString, _logger, false);
-			var t = await ctx.Scenes.Where(scene => scene.Enabled)
+			var row = await ctx.Scenes.Where(scene => scene.Enabled)
 				.Join(ctx.HostPools, scene => scene.Id, hostPool => hostPool.Scene, (scene, hostPool) => new {
 					scene,
 					hostPool
@@ -86,27 +86,27 @@ namespace HydraShared.Entities
 				.Where(h=>h.hostPool.ChangedUtc.AddSeconds(Config.ShowOnlyUpdatedInTheLastSeconds*2)>DateTime.UtcNow)
 				.Select(h => new { h.scene, h.hostPool }).FirstOrDefaultAsync();
 
-			if (t != null)
+			if (row != null)
 			{
-				var scenePop = new HostPoolOverview
+				var overview = new HostPoolOverview
 				{
-					Id = t.hostPool.Id,
-					Scene = t.hostPool.Scene,
-					ResourceId = t.hostPool.ResourceId,
+					Id = row.hostPool.Id,
+					Scene = row.hostPool.Scene,
+					ResourceId = row.hostPool.ResourceId,
 					Configuration = JsonConvert.DeserializeObject<HostPoolConfiguration>(
-						t.hostPool.Configuration ?? "{}"),
-					ChangedUtc = t.hostPool.ChangedUtc,
+						row.hostPool.Configuration ?? "{}"),
+					ChangedUtc = row.hostPool.ChangedUtc,
 					HostPoolHistoryAndStatistic = JsonConvert.DeserializeObject<HostPoolHistoryList>(
-						t.hostPool.LastStatistic ?? "{}"),
-					SubscriptionId = Az.GetSubscriptionFromId(t.hostPool.ResourceId),
-					ResourceGroupName = Az.GetResourceGroupFromId(t.hostPool.ResourceId),
-					V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(t.hostPool.Resource ?? "{}"),
-					SceneDisplayName = t.scene.DisplayName
+						row.hostPool.LastStatistic ?? "{}"),
+					SubscriptionId = Az.GetSubscriptionFromId(row.hostPool.ResourceId),
+					ResourceGroupName = Az.GetResourceGroupFromId(row.hostPool.ResourceId),
+					V2HostPool = JsonConvert.DeserializeObject<V2.HostPool>(row.hostPool.Resource ?? "{}"),
+					SceneDisplayName = row.scene.DisplayName
 				};
 				// Same rule as the list query: registration details must not leave this class.
-				if(scenePop?.V2HostPool?.Properties?.RegistrationInfo!=null) scenePop.V2HostPool.Properties.RegistrationInfo = null;
+				if(overview?.V2HostPool?.Properties?.RegistrationInfo!=null) overview.V2HostPool.Properties.RegistrationInfo = null;
 
-				result = scenePop;
+				result = overview;
 			}
 
 			return result;
@@ -122,11 +122,11 @@ namespace HydraShared.Entities
 				await ctx.InitializeAsync(Repository._connectionString, _logger, false);
 
 				//queryable contains all the information you need - not neccessarily only the one column needed
-				var scripts = ctx.ScriptCollections;
+				var scriptCollections = ctx.ScriptCollections;
 				// Script bodies are never selected, so the returned collections carry only id,
 				// scene, internal flag, description and name. Internal collections sort first,
 				// then by name.
-				var p = await scripts.AsNoTracking()
+				var collections = await scriptCollections.AsNoTracking()
 					.Select(p => new
 					{
 						p.Id, p.Scene, p.Internal, p.Description
@@ -137,7 +137,7 @@ namespace HydraShared.Entities
 					.ToListAsync();
 
 				//No need to catch output if there is nothing from the query - will default to null
-				return JsonConvert.DeserializeObject<List<ScriptCollection>>(JsonConvert.SerializeObject(p));
+				return JsonConvert.DeserializeObject<List<ScriptCollection>>(JsonConvert.SerializeObject(collections));
 			}
 			catch (Exception err)
 			{
