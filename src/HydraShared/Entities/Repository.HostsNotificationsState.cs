@@ -322,11 +322,11 @@ WHERE ChangedUtc<{0};",
                 {
                     // A stored host matches either by Id or by the same Scene and ResourceId. This
                     // lets a host reported with a new Id keep its stored row.
-                    var sessionHostEntityLoop = existingSessionHosts.FirstOrDefault(n => n.Id == sessionHostEntity.Id || (n.Scene == sessionHostEntity.Scene && n.ResourceId == sessionHostEntity.ResourceId));
+                    var existingSessionHost = existingSessionHosts.FirstOrDefault(n => n.Id == sessionHostEntity.Id || (n.Scene == sessionHostEntity.Scene && n.ResourceId == sessionHostEntity.ResourceId));
                     //update the ID in case it has changed
-                    sessionHostEntity.Id = sessionHostEntityLoop?.Id ?? sessionHostEntity.Id;
+                    sessionHostEntity.Id = existingSessionHost?.Id ?? sessionHostEntity.Id;
                     // A match whose Id is still empty is added as a new row rather than updated.
-                    if (sessionHostEntityLoop == null || sessionHostEntity.Id == Guid.Empty)
+                    if (existingSessionHost == null || sessionHostEntity.Id == Guid.Empty)
                     {
                         //New one
                         await dbc.SessionHosts.AddAsync(sessionHostEntity);
@@ -437,7 +437,7 @@ WHERE ChangedUtc<{0};",
             {
                 // Validity is now plus the sum of both TTLs. For example, 3600 priority seconds
                 // plus 600 severity seconds make the notification valid for 4200 seconds.
-                return DateTime.UtcNow.AddSeconds((int)systemNotification.PriorityClass.TtlFromNowSeconds + (int)systemNotification.SeverityClass.TtlFromNowSeconds);
+                return DateTime.UtcNow.AddSeconds(systemNotification.PriorityClass.TtlFromNowSeconds + systemNotification.SeverityClass.TtlFromNowSeconds);
             }
             catch (Exception e)
             {
