@@ -400,7 +400,7 @@ public static partial class Repository
             try
             {
                 List<UserSessionEntity> userSessions = null;
-                var d8 = DateTime.UtcNow;
+                var readStart = DateTime.UtcNow;
                 if (Config.UseLocalDbMemoryPack)
                 {
                     byte[] content = await ReadListFromDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat"));
@@ -410,7 +410,7 @@ public static partial class Repository
                 {
                     userSessions = JsonConvert.DeserializeObject<List<UserSessionEntity>>(await ReadJsonListFromDisk(Path.Combine(Config.LocalDataPath, "UserSessions.dat")));
                 }
-                _logger.LogDebug($"Decoding local users session db took {(DateTime.UtcNow - d8).TotalSeconds}");
+                _logger.LogDebug($"Decoding local users session db took {(DateTime.UtcNow - readStart).TotalSeconds}");
                 if (userSessions != null)
                 {
                     // The list is replaced wholesale without taking

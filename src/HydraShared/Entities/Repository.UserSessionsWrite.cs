@@ -26,12 +26,12 @@ namespace HydraShared.Entities
                 return true;
             try
             {
-                await using var rx = new RepositoryContext();
-                await rx.InitializeAsync(_connectionString, _logger);
+                await using var dbc = new RepositoryContext();
+                await dbc.InitializeAsync(_connectionString, _logger);
 
                 // The query is started once and awaited inside the loop; awaiting an already
                 // completed task returns the same list, so the database is read only once.
-                var sTmp = rx.UserSessions.Where(n => n.Scene == scene.Id && n.HostPoolId == hostPoolId)
+                var storedSessionsTask = dbc.UserSessions.Where(n => n.Scene == scene.Id && n.HostPoolId == hostPoolId)
                     .Select(x => new UserSessionEntity { ResourceId = x.ResourceId, HostPoolId = x.HostPoolId, Id = x.Id, Scene = x.Scene })
                     .AsNoTracking().ToListAsync();
                 
@@ -39,7 +39,7 @@ namespace HydraShared.Entities
                 {
                     // Matching is by resource id, ignoring case under the current culture; stored
                     // rows with an empty resource id never match.
-                    var userSessionInDb = (await sTmp).FirstOrDefault(n =>
+                    var userSessionInDb = (await storedSessionsTask).FirstOrDefault(n =>
                         !string.IsNullOrEmpty(n.ResourceId) && string.Equals(n.ResourceId, userSessionEntity.ResourceId,
                             StringComparison.CurrentCultureIgnoreCase));
                     
@@ -50,14 +50,14 @@ namespace HydraShared.Entities
                     // An incoming entry without a match, or still holding an empty id, is inserted
                     // as new.
                     if (userSessionInDb == null || userSessionEntity.Id == Guid.Empty)
-                        await rx.UserSessions.AddAsync(userSessionEntity); //Add
+                        await dbc.UserSessions.AddAsync(userSessionEntity); //Add
                     else
                     {
                         try
                         {
                             // Update marks every property as modified, so all incoming values
                             // overwrite the stored row.
-                            rx.UserSessions.Update(userSessionEntity);
+                            dbc.UserSessions.Update(userSessionEntity);
                         }
                         catch (Exception ex)
                         {
@@ -70,16 +70,16 @@ namespace HydraShared.Entities
                 }
                 
                 //Delete
-                var userSessionsDelete = (await sTmp).Where(n => userSessionsEntity.All(x => !string.Equals(x.ResourceId, n.ResourceId, StringComparison.CurrentCultureIgnoreCase)))
+                var userSessionsDelete = (await storedSessionsTask).Where(n => userSessionsEntity.All(x => !string.Equals(x.ResourceId, n.ResourceId, StringComparison.CurrentCultureIgnoreCase)))
                     .ToList();
                 // Rows whose resource id is absent from the incoming list are removed; this
                 // comparison ignores case like the match above, and an empty incoming list
                 // removes every row for this host pool.
                 if (userSessionsDelete.Any())
-                    rx.UserSessions.RemoveRange(userSessionsDelete);                
+                    dbc.UserSessions.RemoveRange(userSessionsDelete);                
 
                 // Inserts, updates and deletes are saved together in one call.
-                return await rx.SaveChangesAsync();
+                return await dbc.SaveChangesAsync();
             }
             catch (Exception ex)
             {
