@@ -188,9 +188,8 @@ public static partial class Repository
 
         try
         {
-            string sqlConnectionString = connectionString;
             using var connection = new SqlConnection();
-            connection.ConnectionString = sqlConnectionString;
+            connection.ConnectionString = connectionString;
 
             try
             {
