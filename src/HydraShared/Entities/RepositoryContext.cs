@@ -326,7 +326,7 @@ namespace HydraShared.Entities
             {
                 p.Scene,
                 p.HostPoolId,
-                SessionHostId = p.SessionHostResourceId
+                p.SessionHostResourceId
             });
 
             modelBuilder.Entity<UserSessionEntity>().HasIndex(p => new
