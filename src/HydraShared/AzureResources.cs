@@ -465,15 +465,15 @@ namespace HydraShared
                         httpRequestMessage.Headers.Add("x-ms-version", "2019-07-07");
                         httpRequestMessage.Headers.Authorization = AzureStorageAuthenticationHelper.GetAuthorizationHeader(storageAccountName!, storageAccountKey!, now, httpRequestMessage);
 
-                        using (var response1 = await (HydraHttpStaticClient.GetClient()).SendAsync(httpRequestMessage, System.Threading.CancellationToken.None))
+                        using (var response = await (HydraHttpStaticClient.GetClient()).SendAsync(httpRequestMessage, System.Threading.CancellationToken.None))
                         {
-                            if (response1.StatusCode == HttpStatusCode.OK)
+                            if (response.StatusCode == HttpStatusCode.OK)
                             {
                                 logger.LogInformation($"File handle on share {share} closed: {handle.Path}", correlation, "FileSharesOpenFileCloseAsync");
                             }
                             else
                             {
-                                logger.LogWarning("Closing file handle from storage account runs into an issue: API returned: " + response1.ReasonPhrase, correlation, "FileSharesOpenFileCloseAsync");
+                                logger.LogWarning("Closing file handle from storage account runs into an issue: API returned: " + response.ReasonPhrase, correlation, "FileSharesOpenFileCloseAsync");
                                 // A failed close does not stop the loop. The rest are still
                                 // attempted, and the method returns false if any failed.
                                 returnValue = false;
@@ -528,7 +528,7 @@ namespace HydraShared
                                     {
                                         foreach (var share in shares)
                                         {
-                                            var x = new AzResStorageAccountShareUsage()
+                                            var shareUsage = new AzResStorageAccountShareUsage()
                                             {
                                                 Name = sa.Name,
                                                 ResourceId = share.Id,
@@ -539,7 +539,7 @@ namespace HydraShared
                                                 UsageGb = Convert.ToInt64((int)(share.Properties.ShareUsageBytes / 1024 / 1024 / 1024)),
                                                 DateTimeUtc = DateTime.UtcNow
                                             };
-                                            storageAccountUsages.Add(x);
+                                            storageAccountUsages.Add(shareUsage);
                                         }
                                     }
                                 });
@@ -617,8 +617,7 @@ namespace HydraShared
                     httpRequestMessage = new HttpRequestMessage(httpRequestMessage.Method, jsonObject.nextLink);
                 } while (jsonObject.nextLink != null);
 
-                var list = jsonObject.value.Select(item => JsonConvert.DeserializeObject<T>(item.ToString())).ToList();
-                return list;
+                return jsonObject.value.Select(item => JsonConvert.DeserializeObject<T>(item.ToString())).ToList();
             }
             catch (Exception ex)
             {
@@ -853,11 +852,11 @@ namespace HydraShared
                         {
                             if (string.Equals(item.ResourceType, "virtualMachines", StringComparison.InvariantCultureIgnoreCase))
                             {
-                                var nVal = item.Capabilities.FirstOrDefault(n => string.Equals(n.Name, "vCPUs", StringComparison.CurrentCultureIgnoreCase));
-                                if (nVal != null)
+                                var vCpus = item.Capabilities.FirstOrDefault(n => string.Equals(n.Name, "vCPUs", StringComparison.CurrentCultureIgnoreCase));
+                                if (vCpus != null)
                                 {
                                     int tryGetCores;
-                                    if (int.TryParse(nVal?.Value, out tryGetCores))
+                                    if (int.TryParse(vCpus?.Value, out tryGetCores))
                                     {
                                         item.Cores = tryGetCores;
                                     }
@@ -1265,11 +1264,11 @@ namespace HydraShared
                     var quotaCoreCoresAvailable = quotaCore.Limit - quotaCore.CurrentValue;
                     // Hosts that fit in the free cores, truncated. For example, 10 free cores with
                     // 4-core VMs gives 2. A negative free count (usage above the limit) gives 0.
-                    var quotaFamilyHostAvailable = Math.Max((int)(quotaFamilyCoresAvailable / sku.Cores), 0);
+                    var quotaFamilyHostAvailable = Math.Max(quotaFamilyCoresAvailable / sku.Cores, 0);
                     // Cores missing for the whole rollout, never negative. For example, 3 hosts ×
                     // 4 cores − 10 free gives 2.
                     int quotaFamilyCoresAreMissing = Math.Max(((countOfHosts * sku.Cores) - quotaFamilyCoresAvailable), 0);
-                    var quotaCoreHostAvailable = Math.Max((int)(quotaCoreCoresAvailable / sku.Cores), 0);
+                    var quotaCoreHostAvailable = Math.Max(quotaCoreCoresAvailable / sku.Cores, 0);
                     int quotaCoreCoresAreMissing = Math.Max(((countOfHosts * sku.Cores) - quotaCoreCoresAvailable), 0);
                     int directRollout = Math.Min(quotaFamilyHostAvailable, quotaCoreHostAvailable);
                     var requestIdFamily = "";
@@ -1375,27 +1374,27 @@ namespace HydraShared
                     }
 
                     var ids = resourceIds.Split(";");
-                    var id = ids[0];
-                    var id1 = ids[1];
-                    var ok0 = true;
-                    var ok1 = true;
-                    if (!string.IsNullOrEmpty(id))
+                    var requestIdFamily = ids[0];
+                    var requestIdCore = ids[1];
+                    var familyReady = true;
+                    var coreReady = true;
+                    if (!string.IsNullOrEmpty(requestIdFamily))
                     {
-                        if (await GetSubscriptionComputeQuotaStateAsync(id, auth, logger, correlation) == QuotaState.InProgress)
+                        if (await GetSubscriptionComputeQuotaStateAsync(requestIdFamily, auth, logger, correlation) == QuotaState.InProgress)
                         {
-                            ok0 = false;
+                            familyReady = false;
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(id1))
+                    if (!string.IsNullOrEmpty(requestIdCore))
                     {
-                        if (await GetSubscriptionComputeQuotaStateAsync(id1, auth, logger, correlation) == QuotaState.InProgress)
+                        if (await GetSubscriptionComputeQuotaStateAsync(requestIdCore, auth, logger, correlation) == QuotaState.InProgress)
                         {
-                            ok1 = false;
+                            coreReady = false;
                         }
                     }
 
-                    return ok0 && ok1;
+                    return familyReady && coreReady;
                 }
                 catch (Exception ex)
                 {
