@@ -124,9 +124,7 @@ namespace HydraShared
 | join kind= leftouter  (ResourceContainers | where type=='microsoft.resources/subscriptions' | project SubscriptionName=name, subscriptionId) on subscriptionId
 | project Id=id,Name=name, Location=location, ResourceGroup=resourceGroup, SubscriptionName,SubscriptionId=subscriptionId,HyperV=properties.extended.instanceView.hyperVGeneration,PowerState=properties.extended.instanceView.powerState.displayStatus,DisplayName=strcat(name,strrep("" "",20-strlen(name)),""("",SubscriptionName,""/"",resourceGroup,"")"")
 | order by DisplayName asc";
-            var returnObj = await QueryResourceGraph<VmImagingInfoClass>(query, correlation);
-
-            return returnObj;
+            return await QueryResourceGraph<VmImagingInfoClass>(query, correlation);
         }
         public async Task<List<GeneralResourceClassSimple>> GetLogAnalyticsWorkspaces(Correlation correlation = null)
         {
@@ -139,9 +137,7 @@ namespace HydraShared
                                  "| where type == \"microsoft.operationalinsights/workspaces\"" +
                                  "|project Name=name, Id=id";
 
-            var returnObj = await QueryResourceGraph<GeneralResourceClassSimple>(query, correlation);
-
-            return returnObj;
+            return await QueryResourceGraph<GeneralResourceClassSimple>(query, correlation);
         }
 
         /// <summary>
