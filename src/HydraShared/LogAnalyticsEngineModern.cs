@@ -805,7 +805,7 @@ namespace HydraShared
         {
             // We do not support nested objects here. We allow for only one level of json property naming, which is also the maximum in Log Analytics tables
             // This list of types contains the property and we try to guess the type
-            IDictionary<string, Type> _transformedNameTypeList = new Dictionary<string, Type>();
+            IDictionary<string, Type> transformedNameTypeList = new Dictionary<string, Type>();
 
             try
             {
@@ -818,7 +818,7 @@ namespace HydraShared
                 // Old naming: keys carry the suffixes _s, _d, _b, _g or _t and nested classes are
                 // prefixed with their parent name, e.g. property Info with string Name becomes
                 // "Info_Name_s".
-                _transformedNameTypeList = TransformedNameTypeList(sampleObject);
+                transformedNameTypeList = TransformedNameTypeList(sampleObject);
             }
             // Do not use the old naming schema. We only do a very slight transfomration based on the Log Analytic limitations
             else
@@ -827,7 +827,7 @@ namespace HydraShared
                 {
                     // TryAdd keeps the first property of a name, so a hidden property redeclared
                     // in a derived type does not add a second column.
-                    _transformedNameTypeList.TryAdd(propertyItem.Name, propertyItem.PropertyType);
+                    transformedNameTypeList.TryAdd(propertyItem.Name, propertyItem.PropertyType);
                 }
             }
 
@@ -859,7 +859,7 @@ namespace HydraShared
                 var dataStreamDeclaration = new DataStreamDeclaration();
 
                 string guidTransForm = "";
-                foreach (var nameTypeItem in _transformedNameTypeList)
+                foreach (var nameTypeItem in transformedNameTypeList)
                 {
                     // Get the property name
                     var propertyName = nameTypeItem.Key;
