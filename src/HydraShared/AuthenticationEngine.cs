@@ -887,10 +887,10 @@ public static class AuthenticationEngine
                                 Mode = RetryMode.Exponential
                              }
                     };
-                    SecretClient _hydraKeyVaultClient = new SecretClient(new Uri(_config!["config:KeyVaultUri"]!), defaultAzureCredential, options);
-                    var vs = await _hydraKeyVaultClient.GetSecretAsync("Hydra-X-HydraAgent-" + Id + "-ProxySecret");
+                    SecretClient hydraKeyVaultClient = new SecretClient(new Uri(_config!["config:KeyVaultUri"]!), defaultAzureCredential, options);
+                    var vs = await hydraKeyVaultClient.GetSecretAsync("Hydra-X-HydraAgent-" + Id + "-ProxySecret");
                     this._proxySecret = vs.Value!.Value;
-                    vs = await _hydraKeyVaultClient.GetSecretAsync("Hydra-X-HydraAgent-" + Id + "-ProxyASE");
+                    vs = await hydraKeyVaultClient.GetSecretAsync("Hydra-X-HydraAgent-" + Id + "-ProxyASE");
                     this._proxyAse = vs.Value!.Value;
                     _logger?.LogInformation("HydraProxy configuration set for scene "+DisplayName);
                 }
