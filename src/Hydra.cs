@@ -177,12 +177,12 @@ public static class Hydra
             _logAnalyticsLaResourceId = _config["Hydra-LaResourceId"];
 
         var resourceGroup = Tools.Az.GetPartsOfId(_engineResourceId, 4);
-        var subscriptionGroup = Tools.Az.GetPartOfId(_engineResourceId, 8);
+        var siteName = Tools.Az.GetPartOfId(_engineResourceId, 8);
 
         // Applied only when the setting is absent. If the resource group part is empty, the id
         // becomes "" rather than a partial path.
-        _logAnalyticsDcrResourceId ??= !String.IsNullOrEmpty(resourceGroup) ?  $"{resourceGroup}/providers/Microsoft.Insights/dataCollectionRules/{subscriptionGroup}" : "";
-        _logAnalyticsLaResourceId ??= !String.IsNullOrEmpty(resourceGroup) ?  $"{resourceGroup}/providers/Microsoft.OperationalInsights/workspaces/{subscriptionGroup}" : "";
+        _logAnalyticsDcrResourceId ??= !String.IsNullOrEmpty(resourceGroup) ?  $"{resourceGroup}/providers/Microsoft.Insights/dataCollectionRules/{siteName}" : "";
+        _logAnalyticsLaResourceId ??= !String.IsNullOrEmpty(resourceGroup) ?  $"{resourceGroup}/providers/Microsoft.OperationalInsights/workspaces/{siteName}" : "";
 
             // The Key Vault URI comes from the process environment, not from _config, and is
             // passed as null when unset.
@@ -699,7 +699,7 @@ public static class Hydra
 
             // The authority host must match the selected cloud, or token requests go to the wrong
             // endpoint.
-            var azureServiceTokenProvider = new DefaultAzureCredential(credentialOptions);
+            var credential = new DefaultAzureCredential(credentialOptions);
 
             HttpClient httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("pid-00000000-0000-0000-0000-000000000000-partnercenter", "0");
@@ -709,7 +709,7 @@ public static class Hydra
             // client.
             clientOptions.Transport = new HttpClientTransport(httpClient);
 
-            _engineArmClient = new ArmClient(azureServiceTokenProvider, default, clientOptions);
+            _engineArmClient = new ArmClient(credential, default, clientOptions);
 
             var defaultSubscription = await _engineArmClient.GetDefaultSubscriptionAsync();
 
