@@ -28,10 +28,10 @@ public class ProConsoleLoggerConfiguration
     public int MaxFileSize = 20000000;
     public ProConsoleLoggerConfiguration()
     {
-        var ass = System.Reflection.Assembly.GetEntryAssembly()?.ManifestModule;
-        if (ass != null)
+        var entryModule = System.Reflection.Assembly.GetEntryAssembly()?.ManifestModule;
+        if (entryModule != null)
         {
-            FileName = ass.Name;
+            FileName = entryModule.Name;
         }
         // Assumes a four-character extension: "Worker.exe" becomes "Worker.log", and "App.dll"
         // becomes "App.log". A name shorter than four characters would throw here.
@@ -125,18 +125,18 @@ public class ProConsoleLogger : ILogger
             {
                 logMessage = logMessage.Replace("[" + values["CallerMethod"].ToString() + "] ", "").Trim();
             }
-            string sdnn = "";
+            string uploadMessage = "";
             // Lines that start with "[" are dropped from the uploaded message only; the console
             // and file output keep them.
             foreach (string ln in logMessage.Split('\n'))
             {
                 if (!ln.StartsWith("["))
                 {
-                    sdnn = sdnn + ln + "\n";
+                    uploadMessage = uploadMessage + ln + "\n";
                 }
             }
 
-            logMessage = sdnn.TrimEnd('\n');
+            logMessage = uploadMessage.TrimEnd('\n');
 
             // The ids are read from their text, so a value that is not a Guid gives Guid.Empty.
             HydraShared.Entities.Log log = new HydraShared.Entities.Log()
@@ -207,7 +207,7 @@ public class ProConsoleLogger : ILogger
 
             // The previous colour is restored after writing so other console output keeps its
             // colour.
-            ConsoleColor cons = Console.ForegroundColor;
+            ConsoleColor previousColor = Console.ForegroundColor;
             switch (logLevel)
             {
                 case LogLevel.None:
@@ -236,18 +236,18 @@ public class ProConsoleLogger : ILogger
                     break;
             }
             Console.WriteLine(msg);
-            Console.ForegroundColor = cons;
+            Console.ForegroundColor = previousColor;
 
 
             if (_config.LogToFile)
             {
                 try
                 {
-                    FileInfo fl = new FileInfo(Path.Combine(_config.FilePath, _config.FileName));
+                    FileInfo logFile = new FileInfo(Path.Combine(_config.FilePath, _config.FileName));
                     // Rotation keeps one generation: the current file is moved to ".old",
                     // replacing any earlier one. If the file does not exist yet, the size check
                     // throws and the catch skips rotation.
-                    if (fl.Length > _config.MaxFileSize)
+                    if (logFile.Length > _config.MaxFileSize)
                     {
                         if (File.Exists(Path.Combine(_config.FilePath, _config.FileName) + ".old"))
                         {
@@ -283,7 +283,7 @@ public class ProConsoleLogger : ILogger
     /// Drains the whole queue every 3 seconds and posts it as one JSON batch. Entries wait in the
     /// queue until the Log Analytics engine is set.
     /// </summary>
-    static async Task LogsStoreAsync(ILogger _logger)
+    static async Task LogsStoreAsync(ILogger logger)
     {
         while (true)
         {
@@ -300,7 +300,7 @@ public class ProConsoleLogger : ILogger
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, "A problem occurs while writing a log entry to Log Analytics {noDBLog}", "");
+                    logger.LogWarning(ex, "A problem occurs while writing a log entry to Log Analytics {noDBLog}", "");
                 }
             }
             await Task.Delay(3000);
