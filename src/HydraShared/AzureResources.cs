@@ -286,16 +286,12 @@ namespace HydraShared
                 var shares = await GetListFromResourceAsync<StorageAccountFileShare>(httpRequestMessageList, auth, logger, correlation);
                 if (shares != null)
                 {
+                    // When shareResourceIds is given, only the matching shares are kept, with their
+                    // usage, as on a cache hit. Such a list is not cached.
+                    if (shareResourceIds != null) shares = shares.Where(n => shareResourceIds.Any(m => String.Equals(m, n.Id, StringComparison.InvariantCultureIgnoreCase))).ToList();
                     var httpClient = HydraHttpStaticClient.GetClient();
                     foreach (var share in shares)
                     {
-                        if (shareResourceIds != null)
-                        {
-                            // When shareResourceIds is given, usage is fetched only for matching
-                            // shares. The full share list is still returned, but not cached.
-                            if (!shareResourceIds.Any(n => String.Equals(n, share.Id, StringComparison.InvariantCultureIgnoreCase))) continue;
-                        }
-
                         // Usage bytes come from a separate per-share call with stats expanded, one
                         // request per share.
                         var httpRequestMessageShare = new HttpRequestMessage(HttpMethod.Get, Tools.Az.GetAzureEnvironmentFromName(auth.ResEndpoints!).ResourceManagerEndpoint + @"api/invoke");

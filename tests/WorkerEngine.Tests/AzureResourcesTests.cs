@@ -94,9 +94,11 @@ public class AzureResourcesTests : IAsyncLifetime
 
         Assert.True(await AzureResources.FileShareQuotaSet(shareB, 20, auth, log, Corr));
         var shares = await AzureResources.FileSharesAsync(Account, new List<string> { shareA }, auth, log, Corr);
-        var a = shares.Single(s => s.Id == shareA);
-        Assert.Equal((100L, 32212254720L), (a.Properties.ShareQuota, a.Properties.ShareUsageBytes));
-        Assert.Equal((20L, 0L), (shares.Single(s => s.Id == shareB).Properties.ShareQuota, shares.Single(s => s.Id == shareB).Properties.ShareUsageBytes));
+        var a = shares.Single();
+        Assert.Equal((shareA, 100L, 32212254720L), (a.Id, a.Properties.ShareQuota, a.Properties.ShareUsageBytes));
+        // A report filtered to one share, before any unfiltered call for the account: that share alone, with its usage.
+        var filtered = (await AzureResources.GetStorageAccountShareUsagesAsync(new List<Guid> { SceneId }, new List<string> { shareB }, false, false, log)).Single();
+        Assert.Equal((shareB, 20L, 5L), (filtered.ResourceId, filtered.QuotaGb, filtered.UsageGb));
 
         var handles = await AzureResources.FileSharesOpenFilesAsync(SceneId, Account, name + "a", auth, log, Corr);
         Assert.Equal(new[] { "Profile_dan/Profile_dan.vhdx", "Profile_eve/Profile_eve.vhdx" }, handles.Select(h => h.Path).Order());
@@ -114,7 +116,6 @@ public class AzureResourcesTests : IAsyncLifetime
         var usages = await AzureResources.GetStorageAccountShareUsagesAsync(new List<Guid>(), null, true, true, log);
         var usageA = usages.Single(u => u.ResourceId == shareA);
         Assert.Equal((SceneId, "ARM tests", "hydrastorage01", 100L, 30L, true), (usageA.Scene, usageA.SceneName, usageA.Name, usageA.QuotaGb, usageA.UsageGb, usageA.Warning));
-        // The earlier call fetched the usage of share A alone; share B's usage is fetched now.
         Assert.Equal((false, 5L), (usages.Single(u => u.ResourceId == shareB).Warning, usages.Single(u => u.ResourceId == shareB).UsageGb));
     }
 
